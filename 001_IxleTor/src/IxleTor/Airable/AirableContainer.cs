@@ -1,0 +1,8 @@
+namespace IxleTor.Modules
+{
+    public class AirableContainer
+    { 
+        public string ContainerId = "";
+        public string Name = "";
+    }
+}
