@@ -1,5 +1,4 @@
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronIO;
 using Crestron.SimplSharp.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -10,8 +9,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Crestron.ZaltaLio;
-using Crestron.ZaltaLio.Services;
-using Crestron.ZaltaLio.Utils;
 
 
 namespace IxleTor
@@ -2238,7 +2235,7 @@ namespace IxleTor
 
                 DISCOVERY_RESULT_CODES result = gwDiscovery.Begin(paramIP, paramPort, GATEWAY_TYPE.ANY);
 
-                if (result == DISCOVERY_RESULT_CODES.SUCCESS)
+                if (result == DISCOVERY_RESULT_CODES.DISCOVERY_SUCCESS)
                 {
                     Tools.log?.Print("Discovery successful");
                     gwDiscovery.Stop();
@@ -2247,7 +2244,7 @@ namespace IxleTor
                     gatewayIP = gwDiscovery.GatewayIP;
                     gwClient.Connect(gatewayIP, gwDiscovery.GatewayPort, gwDiscovery.OnDevice);
                 }
-                else if (result == DISCOVERY_RESULT_CODES.CANCELLED)
+                else if (result == DISCOVERY_RESULT_CODES.DISCOVERY_CANCELLED)
                 {
                     Tools.log?.Print($"Discovery cancelled - error response: {result}");
                 }

@@ -2245,7 +2245,7 @@ namespace IxleTor
                     serviceModules.GetValue<StreamingServiceModule>(cpId).BrowsePageLoading.Value = false;
                     if (pageLoadTimeout != null) pageLoadTimeout.Cancel();
                 }
-                public void ListInitialize(string cpId, string containerId, string containerName, bool? favouriteStatus)
+                public void ListInitialize(string cpId, string containerId, string containerName, bool? favouriteStatus = null)
                 {
                     serviceModules.GetValue<StreamingServiceModule>(cpId).Polling = true;
                     SetPageInfo(cpId, "");

@@ -1,6 +1,5 @@
 using System;
 using Crestron.ZaltaLio;
-using Crestron.Peldevio.Lpec;
 using Crestron.SimplSharp;
 
 namespace IxleTor.Modules

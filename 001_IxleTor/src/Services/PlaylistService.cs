@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Crestron.ZaltaLio;
-using Crestron.Logos.SplusObjects;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Net;
 using IxleTor.Modules;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IxleTor.Playlist;
 using Newtonsoft.Json.Linq;
 
 namespace IxleTor.Modules

@@ -1,6 +1,5 @@
 using System;
 using Crestron.ZaltaLio;
-using IxleTor.Qobuz;
 using Newtonsoft.Json.Linq;
 
 namespace IxleTor.Modules

@@ -1,5 +1,3 @@
-using Crestron.SimplSharp.Reflection;
-using IxleTor.Services;
 using System;
 using System.Collections.Generic;
 

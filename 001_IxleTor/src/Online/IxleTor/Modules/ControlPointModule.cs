@@ -1,5 +1,3 @@
-using IxleTor.Simpl;
-using IxleTor.Services;
 using System;
 using System.Threading;
 using System.Collections.Generic;

@@ -1,5 +1,3 @@
-using Crestron.SimplSharp.Reflection;
-using IxleTor.Services;
 using System.Collections.Generic;
 
 namespace IxleTor.Modules
