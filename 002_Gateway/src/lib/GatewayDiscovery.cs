@@ -294,7 +294,7 @@ namespace Crestron.ZaltaLio
         public void Stop()
         {
             discovering = false;
-            udpServer.Dispose();
+            udpServer?.Dispose();
         }
 
         /// <summary>

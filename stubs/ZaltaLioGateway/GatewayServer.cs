@@ -1,0 +1,554 @@
+// Stand-in for the streaming system's gateway server and its players: serves the gateway's WebSocket JSON API
+// on 127.0.0.1, answers the discovery query on UDP 127.0.0.1:5353 and listens as the players' LPEC port
+// (TCP 127.0.0.1:23). Its system comes from the seed (system.json); every answer is built from the request and
+// the current state, and every change is pushed to the sessions subscribed to it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using WebSocketSharp;
+using WebSocketSharp.Server;
+
+namespace ZaltaLioGateway
+{
+    public class GatewayServer
+    {
+        private readonly object stateLock = new object();
+        private readonly JObject seed;
+        private readonly JObject media;
+        private readonly Dictionary<string, JObject> rooms = new Dictionary<string, JObject>();
+        private readonly List<GatewaySession> sessions = new List<GatewaySession>();
+        private WebSocketServer wsServer;
+        private UdpClient discovery;
+        private TcpListener lpec;
+        private int sessionCounter;
+        private int queueCounter;
+
+        public int Port { get; private set; }
+        public event Action<JObject> RequestReceived;
+        public event Action<string> LpecReceived;
+
+        public GatewayServer(JObject seed)
+        {
+            this.seed = seed;
+            media = (JObject)seed["media"];
+
+            foreach (JObject room in seed["rooms"])
+            {
+                room["queue"] = new JArray(((JArray)room["queue"] ?? new JArray()).Select(id => NewQueueEntry((string)id)));
+                room["pins"] = room["pins"] ?? new JArray(seed["pins"].Select(id => PinEntry((string)id)));
+                room["sources"] = room["sources"] ?? seed["sources"].DeepClone();
+                room["services"] = room["services"] ?? seed["services"].DeepClone();
+                rooms[(string)room["name"]] = room;
+            }
+        }
+
+        public static JObject LoadSeed()
+        {
+            return JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "system.json")));
+        }
+
+        public JObject Room(string name)
+        {
+            lock (stateLock)
+            {
+                return (JObject)rooms[name].DeepClone();
+            }
+        }
+
+        public JObject Media(string id)
+        {
+            lock (stateLock)
+            {
+                return (JObject)media[id].DeepClone();
+            }
+        }
+
+        public void Start(int port)
+        {
+            Port = port;
+            wsServer = new WebSocketServer(IPAddress.Loopback, port);
+            wsServer.AddWebSocketService<GatewaySession>("/", session => session.Server = this);
+            wsServer.Start();
+
+            discovery = new UdpClient();
+            discovery.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            discovery.Client.Bind(new IPEndPoint(IPAddress.Loopback, 5353));
+            Task.Run(AnswerDiscovery);
+
+            lpec = new TcpListener(IPAddress.Loopback, 23);
+            lpec.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            lpec.Start();
+            Task.Run(AcceptLpec);
+        }
+
+        public void Stop()
+        {
+            wsServer?.Stop();
+            discovery?.Close();
+            lpec?.Stop();
+            lock (stateLock)
+            {
+                sessions.Clear();
+            }
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private async Task AnswerDiscovery()
+        {
+            while (true)
+            {
+                UdpReceiveResult query;
+                try
+                {
+                    query = await discovery.ReceiveAsync();
+                }
+                catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
+                {
+                    return;
+                }
+
+                string text = Encoding.ASCII.GetString(query.Buffer);
+                if (text.Contains("gateway-peldevio") || text.Contains("zaltalio"))
+                {
+                    Console.WriteLine($"[discovery] query from {query.RemoteEndPoint}, answering with port {Port}");
+                    byte[] answer = Encoding.ASCII.GetBytes(new JObject { ["service"] = "zaltalio", ["address"] = "127.0.0.1", ["port"] = Port }.ToString(Formatting.None));
+                    await discovery.SendAsync(answer, answer.Length, query.RemoteEndPoint);
+                }
+            }
+        }
+
+        private async Task AcceptLpec()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = await lpec.AcceptTcpClientAsync();
+                }
+                catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
+                {
+                    return;
+                }
+                _ = Task.Run(() => ServeLpec(client));
+            }
+        }
+
+        private void ServeLpec(TcpClient client)
+        {
+            using (client)
+            {
+                NetworkStream stream = client.GetStream();
+                byte[] alive = Encoding.ASCII.GetBytes("ALIVE Ds\r\n");
+                stream.Write(alive, 0, alive.Length);
+
+                var reader = new StreamReader(stream, Encoding.ASCII);
+                try
+                {
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        line = line.Trim('\r', '\n');
+                        if (line.Length == 0)
+                        {
+                            continue;
+                        }
+                        Console.WriteLine($"[LPEC] received: {line}");
+                        LpecReceived?.Invoke(line);
+                    }
+                }
+                catch (IOException)
+                {
+                }
+            }
+        }
+
+        internal void Closed(GatewaySession session)
+        {
+            lock (stateLock)
+            {
+                sessions.Remove(session);
+            }
+        }
+
+        internal void Handle(GatewaySession session, JObject request)
+        {
+            string path = (string)request["requestPath"];
+            string tag = (string)request["tag"];
+            string roomName = (string)request["room"];
+            Console.WriteLine($"[gateway] {request.ToString(Formatting.None)}");
+
+            lock (stateLock)
+            {
+                if (!sessions.Contains(session))
+                {
+                    sessions.Add(session);
+                }
+
+                JObject room = roomName != null && rooms.ContainsKey(roomName) ? rooms[roomName] : null;
+
+                if (path.StartsWith("/V2/") && path.EndsWith("/status"))
+                {
+                    string endpoint = path.Split('/')[2];
+                    string key = endpoint == "topology" ? endpoint : $"{endpoint}|{roomName}";
+
+                    if ((int?)request["update"] == 1)
+                    {
+                        session.Subscriptions.Add(key);
+                        session.Push(endpoint == "topology" ? Topology() : Status(room, endpoint));
+                    }
+                    else
+                    {
+                        session.Subscriptions.Remove(key);
+                    }
+                }
+                else
+                {
+                    Command(session, request, path, tag, room);
+                }
+            }
+
+            RequestReceived?.Invoke(request);
+        }
+
+        private void Command(GatewaySession session, JObject request, string path, string tag, JObject room)
+        {
+            switch (path)
+            {
+                case "/V2/api/version":
+                    session.Push(Reply(path, tag, "data", new JObject { ["currentVersion"] = seed["version"], ["onDevice"] = seed["onDevice"] }));
+                    return;
+                case "/session/create":
+                    session.Push(Reply(path, tag, "session", $"session-{++sessionCounter}"));
+                    return;
+                case "/session/destroy":
+                    session.Push(Reply(path, tag, "session", request["session"]));
+                    return;
+            }
+
+            if (room == null)
+            {
+                Console.WriteLine($"[gateway] no room for {path}");
+                return;
+            }
+
+            switch (path)
+            {
+                case "/V2/product/set_standby":
+                    room["standby"] = request["standby"];
+                    if ((bool)room["standby"])
+                    {
+                        room["transport_state"] = "stop";
+                    }
+                    Changed(room, "product", "sources", "metadata", "transport");
+                    break;
+                case "/V2/volume/set_vol":
+                    room["volume"] = Math.Max(0, Math.Min(100, (int)request["volume"]));
+                    Changed(room, "volume");
+                    break;
+                case "/V2/volume/step_vol":
+                    room["volume"] = Math.Max(0, Math.Min(100, ((int?)room["volume"] ?? 0) + (int)request["volume_step"]));
+                    Changed(room, "volume");
+                    break;
+                case "/V2/volume/set_mute":
+                    room["mute"] = request["mute"];
+                    Changed(room, "volume");
+                    break;
+                case "/V2/transport/play":
+                    room["transport_state"] = "play";
+                    Changed(room, "transport");
+                    break;
+                case "/V2/transport/pause":
+                    room["transport_state"] = "pause";
+                    Changed(room, "transport");
+                    break;
+                case "/V2/transport/set_shuffle":
+                    room["shuffle"] = request["shuffle"];
+                    Changed(room, "transport");
+                    break;
+                case "/V2/transport/set_repeat":
+                    room["repeat"] = request["repeat"];
+                    Changed(room, "transport");
+                    break;
+                case "/V2/transport/skip_track":
+                    Skip(room, (int)request["skip_track"]);
+                    Changed(room, "metadata", "transport", "seek");
+                    break;
+                case "/V2/sources/set_source_by_system_name":
+                    SelectSource(room, (string)request["system_name"]);
+                    Changed(room, "sources", "metadata", "transport", "seek", "product");
+                    break;
+                case "/V2/seek/set_position":
+                    room["elapsed"] = Math.Max(0, Math.Min((int)request["position"], (int?)Seek(room)["duration"] ?? 0));
+                    Changed(room, "seek");
+                    break;
+                case "/V2/pins/set":
+                    ((JArray)room["pins"])[(int)request["pin_index"] - 1] = PinEntry((string)request["media_id"]);
+                    Changed(room, "pins");
+                    break;
+                case "/room/select":
+                    RoomSelect(room, (string)request["media_id"], (string)request["queue"]);
+                    Changed(room, "metadata", "sources", "transport", "queue", "seek");
+                    break;
+                default:
+                    Console.WriteLine($"[gateway] unhandled request path {path}");
+                    break;
+            }
+        }
+
+        private static JObject Reply(string path, string tag, string key, JToken value)
+        {
+            return new JObject { ["requestPath"] = path, ["tag"] = tag, [key] = value };
+        }
+
+        private void Changed(JObject room, params string[] endpoints)
+        {
+            foreach (string endpoint in endpoints)
+            {
+                JObject status = Status(room, endpoint);
+                foreach (GatewaySession session in sessions.Where(s => s.Subscriptions.Contains($"{endpoint}|{room["name"]}")))
+                {
+                    session.Push(status);
+                }
+            }
+        }
+
+        private JObject Topology()
+        {
+            var list = new JArray(rooms.Values.Select(r => new JObject
+            {
+                ["name"] = r["name"],
+                ["udn"] = r["udn"],
+                ["Location"] = r["Location"],
+                ["Listeners"] = r["Listeners"] ?? new JArray(),
+                ["StaticZoneReceivers"] = r["StaticZoneReceivers"] ?? new JArray()
+            }));
+            return Reply("/V2/topology/status", "crestron", "data", new JObject { ["rooms"] = list });
+        }
+
+        private JObject Status(JObject room, string endpoint)
+        {
+            var status = Reply($"/V2/{endpoint}/status", "crestron", "room", room["name"]);
+            JObject source = CurrentSource(room);
+
+            switch (endpoint)
+            {
+                case "product":
+                    status["data"] = new JObject { ["standby"] = (bool?)room["standby"] ?? false };
+                    break;
+                case "volume":
+                    status["data"] = new JObject { ["volume"] = (int?)room["volume"] ?? 0, ["mute"] = (bool?)room["mute"] ?? false };
+                    break;
+                case "transport":
+                    status["data"] = new JObject
+                    {
+                        ["transport_state"] = (string)room["transport_state"] ?? "stop",
+                        ["shuffle"] = (bool?)room["shuffle"] ?? false,
+                        ["repeat"] = (bool?)room["repeat"] ?? false
+                    };
+                    break;
+                case "metadata":
+                    JObject item = NowPlaying(room);
+                    status["metadata"] = new JObject
+                    {
+                        ["line_1"] = (string)item?["name"] ?? ((string)source["type"] == "Playlist" || (string)source["type"] == "Radio" ? "" : (string)source["display_name"]),
+                        ["line_2"] = item?["artist"] != null ? string.Join(", ", item["artist"]) : (string)item?["description"] ?? "",
+                        ["line_3"] = (string)item?["album"] ?? "",
+                        ["art_uri"] = (string)item?["art_uri"] ?? "",
+                        ["audio_format"] = item != null && (string)source["type"] == "Playlist" ? "FLAC" : "",
+                        ["sample_rate"] = item != null && (string)source["type"] == "Playlist" ? "44.1kHz" : "",
+                        ["bit_depth"] = item != null && (string)source["type"] == "Playlist" ? "16 bits" : ""
+                    };
+                    break;
+                case "sources":
+                    status["data"] = new JObject { ["visible_sources"] = room["sources"].DeepClone(), ["current_source"] = source.DeepClone() };
+                    break;
+                case "queue":
+                    status["data"] = new JObject { ["queue_length"] = ((JArray)room["queue"]).Count };
+                    break;
+                case "pins":
+                    status["data"] = new JObject { ["pin_list"] = room["pins"].DeepClone() };
+                    break;
+                case "seek":
+                    status["data"] = Seek(room);
+                    break;
+                case "services":
+                    status["data"] = new JObject { ["children"] = room["services"].DeepClone() };
+                    break;
+            }
+            return status;
+        }
+
+        private JObject CurrentSource(JObject room)
+        {
+            JArray sources = (JArray)room["sources"];
+            return (JObject)(sources.FirstOrDefault(s => (string)s["system_name"] == (string)room["source"]) ?? sources[0]);
+        }
+
+        private JObject NowPlaying(JObject room)
+        {
+            if ((bool?)room["standby"] == true)
+            {
+                return null;
+            }
+            switch ((string)CurrentSource(room)["type"])
+            {
+                case "Playlist":
+                    JArray queue = (JArray)room["queue"];
+                    int position = (int?)room["position"] ?? 0;
+                    return position < queue.Count ? (JObject)queue[position] : null;
+                case "Radio":
+                    return room["station"] != null ? (JObject)media[(string)room["station"]] : null;
+                default:
+                    return null;
+            }
+        }
+
+        private JObject Seek(JObject room)
+        {
+            JObject item = NowPlaying(room);
+            bool seekable = item?["duration"] != null && (string)CurrentSource(room)["type"] == "Playlist";
+            return new JObject
+            {
+                ["seekable"] = seekable,
+                ["elapsed"] = (int?)room["elapsed"] ?? 0,
+                ["duration"] = seekable ? (int)item["duration"] : 0
+            };
+        }
+
+        private void Skip(JObject room, int step)
+        {
+            int count = ((JArray)room["queue"]).Count;
+            int position = ((int?)room["position"] ?? 0) + step;
+
+            if (position >= count)
+            {
+                position = (bool?)room["repeat"] == true ? 0 : count - 1;
+            }
+            room["position"] = Math.Max(0, position);
+            room["elapsed"] = 0;
+        }
+
+        private void SelectSource(JObject room, string systemName)
+        {
+            room["source"] = systemName;
+            room["standby"] = false;
+            room["elapsed"] = 0;
+            room["transport_state"] = NowPlaying(room) != null || (string)CurrentSource(room)["type"] != "Playlist" ? "play" : "stop";
+        }
+
+        private void RoomSelect(JObject room, string mediaId, string queuePosition)
+        {
+            JArray queue = (JArray)room["queue"];
+            int queued = queue.ToList().FindIndex(entry => (string)entry["id"] == mediaId);
+            JObject item = media[mediaId] as JObject;
+
+            if (queued >= 0)
+            {
+                room["position"] = queued;
+            }
+            else if (item?["source"] != null)
+            {
+                SelectSource(room, (string)item["source"]);
+                return;
+            }
+            else if (item != null && ((string)item["class"]).StartsWith("md.station"))
+            {
+                room["station"] = mediaId;
+                room["source"] = room["sources"].First(s => (string)s["type"] == "Radio")["system_name"];
+            }
+            else if (item != null)
+            {
+                var tracks = item["children"] != null ? item["children"].Select(id => NewQueueEntry((string)id)).ToList() : new List<JObject> { NewQueueEntry(mediaId) };
+                int position = Math.Min((int?)room["position"] ?? 0, queue.Count);
+                int insertAt = queuePosition == "last" ? queue.Count : queue.Count == 0 ? 0 : position + 1;
+
+                for (int i = 0; i < tracks.Count; i++)
+                {
+                    queue.Insert(insertAt + i, tracks[i]);
+                }
+                if (queuePosition != "now")
+                {
+                    return;
+                }
+                room["position"] = insertAt;
+                room["source"] = room["sources"].First(s => (string)s["type"] == "Playlist")["system_name"];
+            }
+            else
+            {
+                Console.WriteLine($"[gateway] unknown media id {mediaId}");
+                return;
+            }
+            room["standby"] = false;
+            room["elapsed"] = 0;
+            room["transport_state"] = "play";
+        }
+
+        private JObject NewQueueEntry(string mediaId)
+        {
+            var entry = (JObject)media[mediaId].DeepClone();
+            entry["id"] = $"q{++queueCounter}";
+            entry["media_id"] = mediaId;
+            return entry;
+        }
+
+        private JObject PinEntry(string mediaId)
+        {
+            if (string.IsNullOrEmpty(mediaId))
+            {
+                return new JObject { ["id"] = "", ["name"] = "Empty", ["art_uri"] = "" };
+            }
+            return new JObject { ["id"] = mediaId, ["name"] = media[mediaId]["name"], ["art_uri"] = media[mediaId]["art_uri"] ?? "" };
+        }
+    }
+
+    public class GatewaySession : WebSocketBehavior
+    {
+        public GatewayServer Server { get; set; }
+
+        public HashSet<string> Subscriptions { get; } = new HashSet<string>();
+
+        public void Push(JObject message)
+        {
+            if (State == WebSocketState.Open)
+            {
+                Send(message.ToString(Formatting.None));
+            }
+        }
+
+        protected override void OnMessage(MessageEventArgs e)
+        {
+            JObject request;
+            try
+            {
+                request = JObject.Parse(e.Data);
+            }
+            catch (JsonReaderException)
+            {
+                Console.WriteLine($"[gateway] dropped a frame that is not JSON: {e.Data}");
+                return;
+            }
+            Server.Handle(this, request);
+        }
+
+        protected override void OnClose(CloseEventArgs e)
+        {
+            Server.Closed(this);
+        }
+    }
+}

@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using Crestron.ZaltaLio;
+using Xunit;
+
+namespace IxleTor.Tests
+{
+    [Collection("system")]
+    public class DriverTests
+    {
+        private readonly SystemFixture system;
+
+        public DriverTests(SystemFixture system)
+        {
+            this.system = system;
+        }
+
+        [Fact]
+        public void D1StartAndConnectLoadsTheRoomList()
+        {
+            Assert.Equal("1", system.Latest("driver.DriverStatus"));
+            Assert.Equal("1", system.Latest("driver.GatewayConnectionStatus"));
+            Assert.Equal("6", system.Latest("driver.NumberOfRooms"));
+
+            string indent = string.Concat(System.Linq.Enumerable.Repeat("&nbsp;", 6));
+            string[] names = { "Living Room", indent + "Dining Room", "Kitchen (2)", indent + "Patio", indent + "Garden", "Office" };
+            for (int i = 0; i < names.Length; i++)
+            {
+                Assert.Equal(names[i], system.Latest($"driver.RoomName[{i + 1}]"));
+                Assert.Equal(names[i].EndsWith("Patio") ? "0" : "1", system.Latest($"driver.RoomStandbyStatus[{i + 1}]"));
+            }
+            Assert.Contains("panel.HeaderStatus = Room Not Selected", system.Signals());
+        }
+
+        [Fact]
+        public void D2DriverGivenNoAddressDiscoversTheGatewayAndConnects()
+        {
+            List<string> signals = system.Signals();
+            int searching = signals.IndexOf("panel.HeaderStatus = Searching for Gateway API...");
+
+            Assert.True(searching >= 0);
+            Assert.True(signals.IndexOf("driver.GatewayConnectionStatus = 1") > searching);
+        }
+
+        [Fact]
+        public void DiscoveryUsesAValidAddressAsGivenAndStopsCleanly()
+        {
+            var discovery = new GatewayDiscovery();
+
+            Assert.Equal(DISCOVERY_RESULT_CODES.DISCOVERY_SUCCESS, discovery.Begin("127.0.0.1", "8080", GATEWAY_TYPE.ANY));
+            Assert.Equal(8080, discovery.GatewayPort);
+            discovery.Stop();
+            Assert.False(discovery.ValidatePort("80"));
+            Assert.False(discovery.ValidateIPv4("127.0.0.256"));
+        }
+
+        [Fact]
+        public void D6MacroReachesTheRoomsPlayerAndBadMacrosSendNothing()
+        {
+            var received = new List<string>();
+            system.Gateway.LpecReceived += line => { lock (received) { received.Add(line); } };
+
+            system.Call("driver MacroCommands Office Ds/Product 1 Standby");
+            system.Call("driver MacroCommands <Attic> Ds/Product 1 Standby");
+            system.Call("driver MacroCommands <Office> Ds/Volume 1 SetVolume \"30\"");
+            system.Until(() => { lock (received) { return received.Count > 0; } }, 10, "the LPEC command");
+
+            lock (received)
+            {
+                Assert.Equal(new[] { "Ds/Volume 1 SetVolume \"30\"" }, received);
+            }
+        }
+    }
+}

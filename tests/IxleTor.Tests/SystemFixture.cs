@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Example;
+using Xunit;
+using ZaltaLioGateway;
+
+namespace IxleTor.Tests
+{
+    /// <summary>The gateway stand-in in-process and the program started as the example starts it, by discovery.</summary>
+    public class SystemFixture : IDisposable
+    {
+        public readonly GatewayServer Gateway;
+        public readonly Host Host = new Host();
+        private readonly List<string> signals = new List<string>();
+        private readonly Dictionary<string, string> latest = new Dictionary<string, string>();
+
+        public SystemFixture()
+        {
+            Environment.SetEnvironmentVariable("CRESTRON_MULTICAST_TARGET", "127.0.0.1");
+            Gateway = new GatewayServer(GatewayServer.LoadSeed());
+            Gateway.Start(GatewayServer.FreePort());
+
+            Host.Signal += (signal, index, value) =>
+            {
+                lock (signals)
+                {
+                    string key = index == 0 ? signal : $"{signal}[{index}]";
+                    signals.Add($"{key} = {value}");
+                    latest[key] = value;
+                    Monitor.PulseAll(signals);
+                }
+            };
+            Host.Start("", "", 20, 10);
+            WaitFor("panel.HeaderStatus", "Room Not Selected", 30);
+        }
+
+        public string Latest(string key)
+        {
+            lock (signals)
+            {
+                return latest.TryGetValue(key, out string value) ? value : null;
+            }
+        }
+
+        public List<string> Signals()
+        {
+            lock (signals)
+            {
+                return signals.ToList();
+            }
+        }
+
+        public void Call(string line)
+        {
+            Host.Call(line);
+        }
+
+        /// <summary>Waits until the signal's latest value is the one given.</summary>
+        public void WaitFor(string key, string value, int seconds = 10)
+        {
+            Until(() => latest.TryGetValue(key, out string now) && now == value, seconds, $"{key} = {value} (is {Latest(key)})");
+        }
+
+        /// <summary>Waits until the condition holds; it is checked under the signal lock after every signal.</summary>
+        public void Until(Func<bool> condition, int seconds, string what)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+            lock (signals)
+            {
+                while (!condition())
+                {
+                    TimeSpan left = deadline - DateTime.UtcNow;
+                    if (left <= TimeSpan.Zero)
+                    {
+                        Assert.Fail($"Timed out waiting for {what}");
+                    }
+                    Monitor.Wait(signals, left < TimeSpan.FromMilliseconds(200) ? left : TimeSpan.FromMilliseconds(200));
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Gateway.Stop();
+        }
+    }
+
+    [CollectionDefinition("system")]
+    public class SystemCollection : ICollectionFixture<SystemFixture>
+    {
+    }
+}
