@@ -12,8 +12,8 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using WebSocketSharp;
-using WebSocketSharp.Server;
+using System.Net.WebSockets;
+using System.Threading;
 
 namespace ZaltaLioGateway
 {
@@ -24,7 +24,7 @@ namespace ZaltaLioGateway
         private readonly JObject media;
         private readonly Dictionary<string, JObject> rooms = new Dictionary<string, JObject>();
         private readonly List<GatewaySession> sessions = new List<GatewaySession>();
-        private WebSocketServer wsServer;
+        private HttpListener http;
         private UdpClient discovery;
         private TcpListener lpec;
         private int sessionCounter;
@@ -73,9 +73,10 @@ namespace ZaltaLioGateway
         public void Start(int port)
         {
             Port = port;
-            wsServer = new WebSocketServer(IPAddress.Loopback, port);
-            wsServer.AddWebSocketService<GatewaySession>("/", session => session.Server = this);
-            wsServer.Start();
+            http = new HttpListener();
+            http.Prefixes.Add($"http://127.0.0.1:{port}/");
+            http.Start();
+            Task.Run(AcceptSessions);
 
             discovery = new UdpClient();
             discovery.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -88,13 +89,15 @@ namespace ZaltaLioGateway
             Task.Run(AcceptLpec);
         }
 
+        /// <summary>Stops serving: every open session is dropped as when the gateway is lost.</summary>
         public void Stop()
         {
-            wsServer?.Stop();
+            http?.Close();
             discovery?.Close();
             lpec?.Stop();
             lock (stateLock)
             {
+                sessions.ForEach(session => session.Socket.Abort());
                 sessions.Clear();
             }
         }
@@ -106,6 +109,75 @@ namespace ZaltaLioGateway
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        private async Task AcceptSessions()
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = await http.GetContextAsync();
+                }
+                catch (Exception ex) when (ex is ObjectDisposedException || ex is HttpListenerException)
+                {
+                    return;
+                }
+                if (!context.Request.IsWebSocketRequest)
+                {
+                    context.Response.StatusCode = 400;
+                    context.Response.Close();
+                    continue;
+                }
+                var session = new GatewaySession((await context.AcceptWebSocketAsync(null)).WebSocket);
+                lock (stateLock)
+                {
+                    sessions.Add(session);
+                }
+                _ = Task.Run(() => Serve(session));
+            }
+        }
+
+        /// <summary>Handles the session's frames one at a time, in the order they arrive, until it closes.</summary>
+        private async Task Serve(GatewaySession session)
+        {
+            var buffer = new byte[65536];
+            var message = new MemoryStream();
+            try
+            {
+                while (true)
+                {
+                    WebSocketReceiveResult frame = await session.Socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    if (frame.MessageType == WebSocketMessageType.Close)
+                    {
+                        await session.Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                        break;
+                    }
+                    message.Write(buffer, 0, frame.Count);
+                    if (!frame.EndOfMessage)
+                    {
+                        continue;
+                    }
+                    string text = Encoding.UTF8.GetString(message.ToArray());
+                    message.SetLength(0);
+                    try
+                    {
+                        Handle(session, JObject.Parse(text));
+                    }
+                    catch (JsonReaderException)
+                    {
+                        Console.WriteLine($"[gateway] dropped a frame that is not JSON: {text}");
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is WebSocketException || ex is ObjectDisposedException)
+            {
+            }
+            lock (stateLock)
+            {
+                sessions.Remove(session);
+            }
         }
 
         private async Task AnswerDiscovery()
@@ -178,15 +250,7 @@ namespace ZaltaLioGateway
             }
         }
 
-        internal void Closed(GatewaySession session)
-        {
-            lock (stateLock)
-            {
-                sessions.Remove(session);
-            }
-        }
-
-        internal void Handle(GatewaySession session, JObject request)
+        private void Handle(GatewaySession session, JObject request)
         {
             string path = (string)request["requestPath"];
             string tag = (string)request["tag"];
@@ -195,11 +259,6 @@ namespace ZaltaLioGateway
 
             lock (stateLock)
             {
-                if (!sessions.Contains(session))
-                {
-                    sessions.Add(session);
-                }
-
                 JObject room = roomName != null && rooms.ContainsKey(roomName) ? rooms[roomName] : null;
 
                 if (path.StartsWith("/V2/") && path.EndsWith("/status"))
@@ -517,38 +576,30 @@ namespace ZaltaLioGateway
         }
     }
 
-    public class GatewaySession : WebSocketBehavior
+    public class GatewaySession
     {
-        public GatewayServer Server { get; set; }
+        public WebSocket Socket { get; }
 
         public HashSet<string> Subscriptions { get; } = new HashSet<string>();
 
+        public GatewaySession(WebSocket socket)
+        {
+            Socket = socket;
+        }
+
         public void Push(JObject message)
         {
-            if (State == WebSocketState.Open)
+            lock (Socket)
             {
-                Send(message.ToString(Formatting.None));
+                try
+                {
+                    Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message.ToString(Formatting.None))), WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
+                }
+                catch (Exception ex) when (ex is WebSocketException || ex is ObjectDisposedException)
+                {
+                    Console.WriteLine($"[gateway] could not push to a closed session: {ex.Message}");
+                }
             }
-        }
-
-        protected override void OnMessage(MessageEventArgs e)
-        {
-            JObject request;
-            try
-            {
-                request = JObject.Parse(e.Data);
-            }
-            catch (JsonReaderException)
-            {
-                Console.WriteLine($"[gateway] dropped a frame that is not JSON: {e.Data}");
-                return;
-            }
-            Server.Handle(this, request);
-        }
-
-        protected override void OnClose(CloseEventArgs e)
-        {
-            Server.Closed(this);
         }
     }
 }

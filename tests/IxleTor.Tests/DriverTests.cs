@@ -69,5 +69,55 @@ namespace IxleTor.Tests
                 Assert.Equal(new[] { "Ds/Volume 1 SetVolume \"30\"" }, received);
             }
         }
+
+        [Fact]
+        public void D3DisableDestroysEverySessionAndEnableOrRefreshConnectsAgain()
+        {
+            var destroyed = new List<string>();
+            system.Gateway.RequestReceived += request =>
+            {
+                if ((string)request["requestPath"] == "/session/destroy") { lock (destroyed) { destroyed.Add((string)request["tag"]); } }
+            };
+            var sessions = new List<string>();
+            for (int i = 0; i < Tools.session.Count(); i++)
+            {
+                sessions.Add(Tools.session.GetTagByIndex(i));
+            }
+
+            int mark = system.Mark();
+            system.Call("driver DriverToggle");
+            system.WaitAfter(mark, "panel.HeaderStatus = Disconnected");
+            Assert.Equal("0", system.Latest("driver.DriverStatus"));
+            Assert.Contains("crestron", sessions);
+            system.Until(() => { lock (destroyed) { return destroyed.Count == sessions.Count; } }, 10, "every session destroyed");
+            lock (destroyed)
+            {
+                Assert.Equal(sessions, destroyed);
+            }
+
+            mark = system.Mark();
+            system.Call("driver DriverToggle");
+            system.WaitAfter(mark, "driver.NumberOfRooms = 6", 20);
+            Assert.Equal("1", system.Latest("driver.DriverStatus"));
+
+            mark = system.Mark();
+            system.Call("driver DriverRefresh");
+            system.WaitAfter(mark, "driver.GatewayConnectionStatus = 0");
+            system.WaitAfter(mark, "driver.NumberOfRooms = 6", 20);
+            system.WaitAfter(mark, "panel.HeaderStatus = Room Not Selected", 20);
+        }
+
+        [Fact]
+        public void D5RoomStandbyToggleFlipsTheRoomInTheGateway()
+        {
+            int mark = system.Mark();
+            system.Call("driver RoomStandbyToggle 6");
+            system.WaitAfter(mark, "driver.RoomStandbyStatus[6] = 0");
+            Assert.True((bool)system.Gateway.Room("Office")["standby"]);
+
+            system.Call("driver RoomStandbyToggle 6");
+            system.WaitAfter(mark, "driver.RoomStandbyStatus[6] = 1");
+            Assert.False((bool)system.Gateway.Room("Office")["standby"]);
+        }
     }
 }

@@ -52,6 +52,21 @@ namespace IxleTor.Tests
             }
         }
 
+        /// <summary>The position of the next signal, for WaitAfter.</summary>
+        public int Mark()
+        {
+            lock (signals)
+            {
+                return signals.Count;
+            }
+        }
+
+        /// <summary>Waits until "signal = value" is raised at or after the mark.</summary>
+        public void WaitAfter(int mark, string entry, int seconds = 10)
+        {
+            Until(() => signals.IndexOf(entry, Math.Min(mark, signals.Count)) >= 0, seconds, entry);
+        }
+
         public void Call(string line)
         {
             Host.Call(line);
