@@ -296,7 +296,19 @@ namespace ZaltaLioGateway
                     session.Push(Reply(path, tag, "session", $"session-{++sessionCounter}"));
                     return;
                 case "/session/destroy":
+                    session.PlaylistWindows.Remove(tag);
                     session.Push(Reply(path, tag, "session", request["session"]));
+                    return;
+                case "/media/browse":
+                case "/media/list":
+                    session.Push(Reply(path, tag, "data", Page((string)request["media_id"], Children((string)request["media_id"]), (int)request["index"], (int)request["count"])));
+                    return;
+                case "/media/match":
+                    session.Push(Reply(path, tag, "data", Page((string)request["media_id"],
+                        Match((string)request["media_id"], (string)request["class"], (string)request["match"]), (int)request["index"], (int)request["count"])));
+                    return;
+                case "/media/favourite":
+                    Favourite((string)request["media_id"], (bool)request["favourite"]);
                     return;
             }
 
@@ -362,7 +374,27 @@ namespace ZaltaLioGateway
                     break;
                 case "/room/select":
                     RoomSelect(room, (string)request["media_id"], (string)request["queue"]);
-                    Changed(room, "metadata", "sources", "transport", "queue", "seek");
+                    Changed(room, "metadata", "sources", "transport", "queue", "seek", "playlist");
+                    break;
+                case "/V2/playlist/browse":
+                    if ((int)request["update"] == 1)
+                    {
+                        session.PlaylistWindows[tag] = request;
+                        session.Push(Playlist(room, request));
+                    }
+                    else
+                    {
+                        session.PlaylistWindows.Remove(tag);
+                    }
+                    break;
+                case "/V2/playlist/move_to_top":
+                case "/V2/playlist/move_up":
+                case "/V2/playlist/move_down":
+                case "/V2/playlist/move_to_end":
+                case "/V2/playlist/remove":
+                case "/V2/playlist/clear":
+                    Edit(room, path.Substring("/V2/playlist/".Length), (string)request["media_id"]);
+                    Changed(room, "queue", "playlist", "metadata", "transport", "seek");
                     break;
                 default:
                     Console.WriteLine($"[gateway] unhandled request path {path}");
@@ -379,6 +411,17 @@ namespace ZaltaLioGateway
         {
             foreach (string endpoint in endpoints)
             {
+                if (endpoint == "playlist")
+                {
+                    foreach (GatewaySession session in sessions)
+                    {
+                        foreach (JObject window in session.PlaylistWindows.Values.Where(w => (string)w["room"] == (string)room["name"]).ToList())
+                        {
+                            session.Push(Playlist(room, window));
+                        }
+                    }
+                    continue;
+                }
                 JObject status = Status(room, endpoint);
                 foreach (GatewaySession session in sessions.Where(s => s.Subscriptions.Contains($"{endpoint}|{room["name"]}")))
                 {
@@ -526,14 +569,14 @@ namespace ZaltaLioGateway
                 SelectSource(room, (string)item["source"]);
                 return;
             }
-            else if (item != null && ((string)item["class"]).StartsWith("md.station"))
+            else if (item != null && (((string)item["class"]).StartsWith("md.station") || ((string)item["class"]).StartsWith("md.episode")))
             {
                 room["station"] = mediaId;
                 room["source"] = room["sources"].First(s => (string)s["type"] == "Radio")["system_name"];
             }
             else if (item != null)
             {
-                var tracks = item["children"] != null ? item["children"].Select(id => NewQueueEntry((string)id)).ToList() : new List<JObject> { NewQueueEntry(mediaId) };
+                var tracks = Tracks(mediaId).Select(NewQueueEntry).ToList();
                 int position = Math.Min((int?)room["position"] ?? 0, queue.Count);
                 int insertAt = queuePosition == "last" ? queue.Count : queue.Count == 0 ? 0 : position + 1;
 
@@ -556,6 +599,138 @@ namespace ZaltaLioGateway
             room["standby"] = false;
             room["elapsed"] = 0;
             room["transport_state"] = "play";
+        }
+
+        /// <summary>A window of the list: index and count as asked, total of all, each child as the driver reads it.</summary>
+        private JObject Page(string mediaId, List<JObject> all, int index, int count)
+        {
+            List<JObject> window = all.Skip(index).Take(count).ToList();
+            return new JObject
+            {
+                ["class"] = media[mediaId]?["class"],
+                ["id"] = mediaId,
+                ["index"] = index,
+                ["count"] = window.Count,
+                ["total"] = all.Count,
+                ["children"] = new JArray(window)
+            };
+        }
+
+        private JObject Child(string id)
+        {
+            var child = (JObject)media[id].DeepClone();
+            child.Remove("children");
+            child.Remove("source");
+            child["id"] = id;
+            child["isFavourite"] = (bool?)child["isFavourite"] ?? false;
+            return child;
+        }
+
+        private List<JObject> Children(string mediaId)
+        {
+            return ((JArray)media[mediaId]?["children"] ?? new JArray()).Select(id => Child((string)id)).ToList();
+        }
+
+        private static readonly Dictionary<string, string[]> searchClasses = new Dictionary<string, string[]>
+        {
+            ["audio.stations"] = new[] { "md.station.", "md.container." }, ["audio.artist"] = new[] { "md.artist." },
+            ["audio.tracks"] = new[] { "md.track." }, ["audio.album"] = new[] { "md.album." }, ["audio.playlist"] = new[] { "md.playlist." }
+        };
+
+        /// <summary>Every item of the service whose name holds the text and whose class is the kind searched for.</summary>
+        private List<JObject> Match(string serviceId, string searchClass, string text)
+        {
+            string service = "." + ((string)media[serviceId]["class"]).Substring("md.".Length);
+            return media.Properties().Where(item =>
+            {
+                string itemClass = (string)item.Value["class"];
+                return itemClass.EndsWith(service) && searchClasses[searchClass].Any(itemClass.StartsWith)
+                    && ((string)item.Value["name"]).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
+            }).Select(item => Child(item.Name)).ToList();
+        }
+
+        private void Favourite(string mediaId, bool favourite)
+        {
+            if (media[mediaId] != null)
+            {
+                media[mediaId]["isFavourite"] = favourite;
+            }
+            foreach (JObject room in rooms.Values)
+            {
+                JToken entry = room["queue"].FirstOrDefault(e => (string)e["id"] == mediaId);
+                if (entry != null)
+                {
+                    entry["isFavourite"] = favourite;
+                    Changed(room, "playlist");
+                }
+            }
+        }
+
+        private JObject Playlist(JObject room, JObject window)
+        {
+            JArray queue = (JArray)room["queue"];
+            int index = (int)window["index"];
+            int position = (int?)room["position"] ?? 0;
+            var children = queue.Skip(index).Take((int)window["count"]).Select((entry, i) => new JObject
+            {
+                ["id"] = entry["id"],
+                ["class"] = entry["class"],
+                ["name"] = entry["name"],
+                ["artist"] = entry["artist"] ?? new JArray(),
+                ["art_uri"] = entry["art_uri"] ?? "",
+                ["isFavourite"] = (bool?)entry["isFavourite"] ?? false,
+                ["selected"] = index + i == position
+            });
+            var data = new JObject { ["index"] = index, ["total"] = queue.Count, ["children"] = new JArray(children) };
+            data["count"] = ((JArray)data["children"]).Count;
+            var reply = Reply("/V2/playlist/browse", (string)window["tag"], "room", room["name"]);
+            reply["data"] = data;
+            return reply;
+        }
+
+        /// <summary>Moves or removes a queue entry (or clears the queue), keeping the playing entry where it is playing.</summary>
+        private void Edit(JObject room, string edit, string entryId)
+        {
+            JArray queue = (JArray)room["queue"];
+            int position = (int?)room["position"] ?? 0;
+            JToken playing = position < queue.Count ? queue[position] : null;
+
+            if (edit == "clear")
+            {
+                queue.Clear();
+                room["position"] = 0;
+                room["transport_state"] = "stop";
+                return;
+            }
+
+            int from = queue.ToList().FindIndex(e => (string)e["id"] == entryId);
+            if (from < 0)
+            {
+                Console.WriteLine($"[gateway] no queue entry {entryId}");
+                return;
+            }
+            JToken entry = queue[from];
+            queue.RemoveAt(from);
+
+            int to = edit == "move_to_top" ? 0 : edit == "move_up" ? Math.Max(0, from - 1) : edit == "move_down" ? Math.Min(queue.Count, from + 1) : queue.Count;
+            if (edit != "remove")
+            {
+                queue.Insert(to, entry);
+            }
+
+            int now = queue.ToList().FindIndex(e => e == playing);
+            room["position"] = now >= 0 ? now : Math.Min(from, Math.Max(0, queue.Count - 1));
+            if (queue.Count == 0)
+            {
+                room["transport_state"] = "stop";
+            }
+        }
+
+        private IEnumerable<string> Tracks(string mediaId)
+        {
+            JObject item = (JObject)media[mediaId];
+            return ((string)item["class"]).StartsWith("md.track") ? new[] { mediaId }
+                : ((JArray)item["children"] ?? new JArray()).SelectMany(id => Tracks((string)id));
         }
 
         private JObject NewQueueEntry(string mediaId)
@@ -581,6 +756,9 @@ namespace ZaltaLioGateway
         public WebSocket Socket { get; }
 
         public HashSet<string> Subscriptions { get; } = new HashSet<string>();
+
+        /// <summary>Each tag's last playlist window asked for with update 1.</summary>
+        public Dictionary<string, JObject> PlaylistWindows { get; } = new Dictionary<string, JObject>();
 
         public GatewaySession(WebSocket socket)
         {
