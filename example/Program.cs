@@ -1,6 +1,6 @@
 // The start: runs the driver and one panel as the SIMPL+ program does, prints every event the modules raise,
 // and reads typed lines "<module> <Method> [arg]" (module: driver, panel, playlist, airable, tidal, qobuz).
-// Usage: dotnet run --project example -- [gatewayIP gatewayPort]   (none: the driver discovers the gateway)
+// Usage: dotnet run --project example -- [gatewayIP gatewayPort [maxRooms]]   (none: the driver discovers the gateway)
 using System;
 
 namespace Example
@@ -11,7 +11,7 @@ namespace Example
         {
             var host = new Host();
             host.Signal += (signal, index, value) => Console.WriteLine(index == 0 ? $"{signal} = {value}" : $"{signal}[{index}] = {value}");
-            host.Start(args.Length > 0 ? args[0] : "", args.Length > 1 ? args[1] : "", 20, 10);
+            host.Start(args.Length > 0 ? args[0] : "", args.Length > 1 ? args[1] : "", args.Length > 2 ? int.Parse(args[2]) : 20, 10);
 
             string line;
             while ((line = Console.ReadLine()) != null)

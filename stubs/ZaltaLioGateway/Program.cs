@@ -1,5 +1,6 @@
 // Stand-in for the streaming system's gateway server and its players: the console program.
-// Usage: dotnet run --project stubs/ZaltaLioGateway [port]   (a free port when none is given)
+// Usage: dotnet run --project stubs/ZaltaLioGateway [port [version]]   (a free port when none is given; the
+// version replaces the seed's, e.g. an older one that the driver refuses)
 using System;
 using System.Threading;
 
@@ -9,7 +10,12 @@ namespace ZaltaLioGateway
     {
         public static void Main(string[] args)
         {
-            var server = new GatewayServer(GatewayServer.LoadSeed());
+            var seed = GatewayServer.LoadSeed();
+            if (args.Length > 1)
+            {
+                seed["version"] = args[1];
+            }
+            var server = new GatewayServer(seed);
             server.Start(args.Length > 0 ? int.Parse(args[0]) : GatewayServer.FreePort());
             Console.WriteLine($"Gateway stand-in serving ws://127.0.0.1:{server.Port}/ (LPEC on 127.0.0.1:23, discovery on 127.0.0.1:5353)");
 

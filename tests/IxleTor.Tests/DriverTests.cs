@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Crestron.ZaltaLio;
 using Xunit;
 
@@ -118,6 +119,47 @@ namespace IxleTor.Tests
             system.Call("driver RoomStandbyToggle 6");
             system.WaitAfter(mark, "driver.RoomStandbyStatus[6] = 1");
             Assert.False((bool)system.Gateway.Room("Office")["standby"]);
+        }
+
+        [Fact]
+        public void D4ErrorsShowTheirMessageCountDownAndRecover()
+        {
+            int mark = system.Mark();
+            system.Gateway.Stop();
+            system.WaitAfter(mark, "panel.HeaderStatus = Error: Gateway Disconnected");
+            system.WaitAfter(mark, "panel.ErrorMessage = Gateway Disconnected");
+            system.WaitAfter(mark, "panel.SubHeaderStatus = Attempting reconnect in 59 seconds");
+            system.WaitAfter(mark, "panel.ErrorMessageVisible = 0", 7);
+
+            system.Restart(seed => seed["version"] = "4.1.9");
+            system.WaitAfter(mark, "panel.HeaderStatus = Error: Incorrect Gateway Version", 75);
+            system.WaitAfter(mark, "panel.ErrorMessage = Incorrect Gateway Version");
+
+            system.Restart(seed =>
+            {
+                for (int i = 1; i <= 15; i++)
+                {
+                    ((Newtonsoft.Json.Linq.JArray)seed["rooms"]).Add(new Newtonsoft.Json.Linq.JObject { ["name"] = $"Room {i}", ["udn"] = $"uuid-room-{i}", ["Location"] = "127.0.0.1" });
+                }
+            });
+            mark = system.Mark();
+            system.Call("driver DriverToggle");
+            system.WaitAfter(mark, "driver.DriverStatus = 0");
+            system.WaitAfter(mark, "panel.HeaderStatus = Disconnected");
+            int stopped = system.Mark();
+            system.Call("driver DriverToggle");
+            system.WaitAfter(mark, "panel.HeaderStatus = Error: Max Rooms Exceeded", 20);
+            List<string> signals = system.Signals();
+            int error = signals.IndexOf("panel.HeaderStatus = Error: Max Rooms Exceeded", stopped);
+            Assert.True(signals.Skip(stopped).Take(error - stopped).Count(signal => signal.StartsWith("panel.SubHeaderStatus = Attempting")) <= 1);
+
+            system.Restart();
+            mark = system.Mark();
+            system.Call("driver DriverToggle");
+            system.WaitAfter(mark, "driver.DriverStatus = 0");
+            system.Call("driver DriverToggle");
+            system.WaitAfter(mark, "driver.NumberOfRooms = 6", 20);
+            system.WaitAfter(mark, "panel.HeaderStatus = Room Not Selected", 20);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace IxleTor.Tests
     /// <summary>The gateway stand-in in-process and the program started as the example starts it, by discovery.</summary>
     public class SystemFixture : IDisposable
     {
-        public readonly GatewayServer Gateway;
+        public GatewayServer Gateway { get; private set; }
         public readonly Host Host = new Host();
         private readonly List<string> signals = new List<string>();
         private readonly Dictionary<string, string> latest = new Dictionary<string, string>();
@@ -34,6 +34,17 @@ namespace IxleTor.Tests
             };
             Host.Start("", "", 20, 10);
             WaitFor("panel.HeaderStatus", "Room Not Selected", 30);
+        }
+
+        /// <summary>Stops the gateway and starts a new one on the same port from the seed, changed as given.</summary>
+        public void Restart(Action<Newtonsoft.Json.Linq.JObject> change = null)
+        {
+            Gateway.Stop();
+            var seed = GatewayServer.LoadSeed();
+            change?.Invoke(seed);
+            int port = Gateway.Port;
+            Gateway = new GatewayServer(seed);
+            Gateway.Start(port);
         }
 
         public string Latest(string key)
