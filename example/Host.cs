@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
+using System.Threading;
 using IxleTor;
 using IxleTor.Modules;
 
@@ -71,7 +71,7 @@ namespace Example
         {
             foreach (var registration in registrations)
             {
-                Task.Run(() => registration.Value.Register(registration.Key));
+                new Thread(() => registration.Value.Register(registration.Key)).Start();
             }
 
             Driver.SetLogging(1);

@@ -15,11 +15,13 @@ namespace IxleTor.Tests
         public readonly Host Host = new Host();
         private readonly List<string> signals = new List<string>();
         private readonly Dictionary<string, string> latest = new Dictionary<string, string>();
+        private readonly List<Newtonsoft.Json.Linq.JObject> requests = new List<Newtonsoft.Json.Linq.JObject>();
 
         public SystemFixture()
         {
             Environment.SetEnvironmentVariable("CRESTRON_MULTICAST_TARGET", "127.0.0.1");
             Gateway = new GatewayServer(GatewayServer.LoadSeed());
+            Gateway.RequestReceived += Record;
             Gateway.Start(GatewayServer.FreePort());
 
             Host.Signal += (signal, index, value) =>
@@ -32,6 +34,9 @@ namespace IxleTor.Tests
                     Monitor.PulseAll(signals);
                 }
             };
+            Host.Add("locked", new IxleTor.Modules.ControlPointModule { DeviceLock = "Kitchen" }, "Panel2");
+            Host.Add("udnlocked", new IxleTor.Modules.ControlPointModule { DeviceLock = "uuid-office" }, "Panel3");
+            Host.Add("lost", new IxleTor.Modules.ControlPointModule { DeviceLock = "Attic" }, "Panel4");
             Host.Start("", "", 20, 10);
             WaitFor("panel.HeaderStatus", "Room Not Selected", 30);
         }
@@ -44,7 +49,49 @@ namespace IxleTor.Tests
             change?.Invoke(seed);
             int port = Gateway.Port;
             Gateway = new GatewayServer(seed);
+            Gateway.RequestReceived += Record;
             Gateway.Start(port);
+        }
+
+        private void Record(Newtonsoft.Json.Linq.JObject request)
+        {
+            lock (signals)
+            {
+                requests.Add(request);
+                Monitor.PulseAll(signals);
+            }
+        }
+
+        /// <summary>The requests the gateway received from the given one on (see RequestMark), with that path.</summary>
+        public List<Newtonsoft.Json.Linq.JObject> Requests(int mark, string path)
+        {
+            lock (signals)
+            {
+                return requests.Skip(mark).Where(r => (string)r["requestPath"] == path).ToList();
+            }
+        }
+
+        public List<string> RequestPaths(int mark)
+        {
+            lock (signals)
+            {
+                return requests.Skip(mark).Select(r => (string)r["requestPath"]).ToList();
+            }
+        }
+
+        public int RequestMark()
+        {
+            lock (signals)
+            {
+                return requests.Count;
+            }
+        }
+
+        /// <summary>Waits until the gateway received a request with that path at or after the mark, and returns it.</summary>
+        public Newtonsoft.Json.Linq.JObject WaitRequest(int mark, string path, int seconds = 10)
+        {
+            Until(() => requests.Skip(mark).Any(r => (string)r["requestPath"] == path), seconds, path);
+            return Requests(mark, path).First();
         }
 
         public string Latest(string key)
