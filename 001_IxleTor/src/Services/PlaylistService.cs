@@ -206,6 +206,9 @@ namespace IxleTor
                             selected = (bool)playlistChild["selected"];
                         }
 
+                        // Send playlist child to 4 series room
+                        CPHub.PlaylistPage.SetListItem(cpId, id, (string)playlistChild["class"], HttpUtility.HtmlEncode((string)playlistChild["name"]), HttpUtility.HtmlEncode(artistStr), artUri, isFavourite, selected, index + j);
+
                         // If item is at active edit selection index, set as selected
                         if (CPHub.PlaylistPage.IsEditItemActive(cpId) && j == CPHub.PlaylistPage.GetActiveEditItemListIndex(cpId))
                         {
@@ -221,8 +224,6 @@ namespace IxleTor
                             CPHub.PlaylistPage.SetEditSelected(cpId, false, j);
                         }
 
-                        // Send playlist child to 4 series room
-                        CPHub.PlaylistPage.SetListItem(cpId, id, (string)playlistChild["class"], HttpUtility.HtmlEncode((string)playlistChild["name"]), HttpUtility.HtmlEncode(artistStr), artUri, isFavourite, selected, index + j);
                     }
                     Tools.log?.PrintCP(cpId, "Playlist", "Finished setting received playlist items");
 

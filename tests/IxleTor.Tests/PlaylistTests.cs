@@ -1,0 +1,174 @@
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IxleTor.Tests
+{
+    [Collection("system")]
+    public class PlaylistTests
+    {
+        private readonly SystemFixture system;
+
+        public PlaylistTests(SystemFixture system)
+        {
+            this.system = system;
+        }
+
+        private JArray Queue(string room)
+        {
+            return (JArray)system.Gateway.Room(room)["queue"];
+        }
+
+        /// <summary>Waits until the panel's playlist has taken the last page or edit it asked for.</summary>
+        private void Loaded()
+        {
+            system.Until(() => !CPHub.PlaylistPage.IsPageLoading(Example.Host.PanelName) && !CPHub.PlaylistPage.IsEditLoading(Example.Host.PanelName), 10, "the playlist page");
+        }
+
+        /// <summary>Selects the room and waits for the first page of its playlist.</summary>
+        private void ShowFirstPage(int room, string name)
+        {
+            int mark = system.Mark();
+            system.Call($"panel RoomSelect {room}");
+            system.WaitAfter(mark, $"panel.HeaderStatus = {name}");
+            int pages = (Queue(name).Count + 4) / 5;
+            system.WaitAfter(mark, $"playlist.PageInfo = Page 1 of {pages}");
+            system.WaitFor("playlist.ListLine1[1]", (string)Queue(name)[0]["name"]);
+            Loaded();
+        }
+
+        [Fact]
+        public void P1PagesThroughTheRoomsPlaylist()
+        {
+            ShowFirstPage(1, "Living Room");
+            JArray queue = Queue("Living Room");
+            int playing = (int?)system.Gateway.Room("Living Room")["position"] ?? 0;
+            if (playing < 5)
+            {
+                Assert.Equal("1", system.Latest($"playlist.ListSelected[{playing + 1}]"));
+            }
+
+            int mark = system.Mark();
+            system.Call("playlist NextPage");
+            system.WaitAfter(mark, "playlist.PageInfo = Page 2 of 3");
+            system.WaitFor("playlist.ListLine1[1]", (string)queue[5]["name"]);
+            Assert.Equal("1", system.Latest("playlist.PrevPageAvailable"));
+            Loaded();
+
+            system.Call("playlist PrevPage");
+            system.WaitAfter(mark, "playlist.PageInfo = Page 1 of 3");
+            system.WaitFor("playlist.ListLine1[1]", (string)queue[0]["name"]);
+        }
+
+        [Fact]
+        public void NextPageAtTheLastPageAsksForNothing()
+        {
+            ShowFirstPage(1, "Living Room");
+            JArray queue = Queue("Living Room");
+            int mark = system.Mark();
+            system.Call("playlist NextPage");
+            system.WaitAfter(mark, $"playlist.ListLine1[1] = {queue[5]["name"]}");
+            Loaded();
+            system.Call("playlist NextPage");
+            system.WaitAfter(mark, $"playlist.ListLine1[1] = {queue[10]["name"]}");
+            Loaded();
+            Assert.Equal("Page 3 of 3", system.Latest("playlist.PageInfo"));
+            Assert.Equal("0", system.Latest("playlist.NextPageAvailable"));
+
+            int requests = system.RequestMark();
+            system.Call("playlist NextPage");
+            system.Call("panel Play");
+            system.WaitRequest(requests, "/V2/transport/play");
+            Assert.Empty(system.Requests(requests, "/V2/playlist/browse"));
+        }
+
+        [Fact]
+        public void P2ListSelectPlaysTheItemAndFavouriteToggleFlipsIt()
+        {
+            ShowFirstPage(1, "Living Room");
+            system.Call("playlist ListSelect 3");
+            system.WaitFor("panel.MetadataLine1", (string)Queue("Living Room")[2]["name"]);
+            Assert.Equal(2, (int)system.Gateway.Room("Living Room")["position"]);
+
+            bool favourite = (bool?)Queue("Living Room")[1]["isFavourite"] ?? false;
+            system.Call("playlist ListFavouriteToggle 2");
+            system.WaitFor("playlist.ListFavouriteStatus[2]", favourite ? "0" : "1");
+            system.Until(() => ((bool?)Queue("Living Room")[1]["isFavourite"] ?? false) != favourite, 10, "the favourite");
+        }
+
+        [Fact]
+        public void P3EditMovesAndDeletesTheChosenItem()
+        {
+            ShowFirstPage(6, "Office");
+            string moved = (string)Queue("Office")[2]["id"];
+            system.Call("playlist EditToggle");
+            system.WaitFor("playlist.EditActive", "1");
+            system.Call("playlist ListSelect 3");
+            system.WaitFor("playlist.EditSelected[3]", "1");
+
+            system.Call("playlist MoveUp");
+            system.Until(() => (string)Queue("Office")[1]["id"] == moved, 10, "the move up");
+            system.WaitFor("playlist.EditSelected[2]", "1");
+            Loaded();
+            system.Call("playlist MoveUp");
+            system.Until(() => (string)Queue("Office")[0]["id"] == moved, 10, "the second move up");
+            system.WaitFor("playlist.EditSelected[1]", "1");
+            Loaded();
+            system.Call("playlist MoveDown");
+            system.Until(() => (string)Queue("Office")[1]["id"] == moved, 10, "the move down");
+            system.WaitFor("playlist.EditSelected[2]", "1");
+            Loaded();
+            system.Call("playlist MoveToEnd");
+            system.Until(() => (string)Queue("Office").Last["id"] == moved, 10, "the move to end");
+
+            system.WaitFor("playlist.EditSelectedAny", "0");
+            system.WaitFor("playlist.ListLine1[4]", (string)Queue("Office")[3]["name"]);
+            Loaded();
+            string deleted = (string)Queue("Office")[3]["id"];
+            system.Call("playlist ListSelect 4");
+            system.WaitFor("playlist.EditSelected[4]", "1");
+            system.Call("playlist MoveToTop");
+            system.Until(() => (string)Queue("Office")[0]["id"] == deleted, 10, "the move to top");
+            system.WaitFor("playlist.EditSelected[1]", "1");
+            Loaded();
+            system.Call("playlist Delete");
+            system.Until(() => Queue("Office").All(entry => (string)entry["id"] != deleted), 10, "the delete");
+            system.Call("playlist EditToggle");
+            system.WaitFor("playlist.EditActive", "0");
+        }
+
+        [Fact]
+        public void EditsAreRefusedWithEditModeOffOrNoItemChosen()
+        {
+            ShowFirstPage(1, "Living Room");
+            if (system.Latest("playlist.EditActive") == "1")
+            {
+                system.Call("playlist EditToggle");
+            }
+            int requests = system.RequestMark();
+            system.Call("playlist MoveUp");
+            system.Call("playlist Delete");
+            system.Call("playlist EditToggle");
+            system.WaitFor("playlist.EditActive", "1");
+            system.Call("playlist MoveToTop");
+            system.Call("playlist EditToggle");
+            system.Call("panel Play");
+            system.WaitRequest(requests, "/V2/transport/play");
+            Assert.Equal(new[] { "/V2/transport/play" }, system.RequestPaths(requests));
+        }
+
+        [Fact]
+        public void DeleteAllEmptiesThePlaylist()
+        {
+            ShowFirstPage(6, "Office");
+            system.Call("panel SourceSelect 1");
+            system.WaitFor("panel.SourceStatus", "Playlist");
+
+            int mark = system.Mark();
+            system.Call("playlist DeleteAll");
+            system.Until(() => Queue("Office").Count == 0, 10, "the clear");
+            system.WaitAfter(mark, "panel.MetadataLine1 = Playlist Empty");
+            system.WaitFor("playlist.PageInfo", "");
+        }
+    }
+}
