@@ -29,7 +29,7 @@ namespace IxleTor.Tests
                 Assert.Equal(names[i], system.Latest($"driver.RoomName[{i + 1}]"));
                 Assert.Equal(names[i].EndsWith("Patio") ? "0" : "1", system.Latest($"driver.RoomStandbyStatus[{i + 1}]"));
             }
-            Assert.Contains("panel.HeaderStatus = Room Not Selected", system.Signals());
+            Assert.Equal("panel.HeaderStatus = Room Not Selected", system.Signals().First(s => s.StartsWith("panel.HeaderStatus = R")));
         }
 
         [Fact]
@@ -62,8 +62,18 @@ namespace IxleTor.Tests
 
             system.Call("driver MacroCommands Office Ds/Product 1 Standby");
             system.Call("driver MacroCommands <Attic> Ds/Product 1 Standby");
-            system.Call("driver MacroCommands <Office> Ds/Volume 1 SetVolume \"30\"");
-            system.Until(() => { lock (received) { return received.Count > 0; } }, 10, "the LPEC command");
+            // The players' connections open once the rooms are loaded; until then a macro is refused, so press again
+            for (int attempt = 0; attempt < 20 && received.Count == 0; attempt++)
+            {
+                system.Call("driver MacroCommands <Office> Ds/Volume 1 SetVolume \"30\"");
+                try
+                {
+                    system.Until(() => { lock (received) { return received.Count > 0; } }, 1, "the LPEC command");
+                }
+                catch (Xunit.Sdk.FailException)
+                {
+                }
+            }
 
             lock (received)
             {
@@ -99,13 +109,14 @@ namespace IxleTor.Tests
             mark = system.Mark();
             system.Call("driver DriverToggle");
             system.WaitAfter(mark, "driver.NumberOfRooms = 6", 20);
+            system.WaitLoaded(mark);
             Assert.Equal("1", system.Latest("driver.DriverStatus"));
 
             mark = system.Mark();
             system.Call("driver DriverRefresh");
             system.WaitAfter(mark, "driver.GatewayConnectionStatus = 0");
             system.WaitAfter(mark, "driver.NumberOfRooms = 6", 20);
-            system.WaitAfter(mark, "panel.HeaderStatus = Room Not Selected", 20);
+            system.WaitLoaded(mark);
         }
 
         [Fact]
@@ -159,7 +170,7 @@ namespace IxleTor.Tests
             system.WaitAfter(mark, "driver.DriverStatus = 0");
             system.Call("driver DriverToggle");
             system.WaitAfter(mark, "driver.NumberOfRooms = 6", 20);
-            system.WaitAfter(mark, "panel.HeaderStatus = Room Not Selected", 20);
+            system.WaitLoaded(mark);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace IxleTor.Tests
             Host.Add("udnlocked", new IxleTor.Modules.ControlPointModule { DeviceLock = "uuid-office" }, "Panel3");
             Host.Add("lost", new IxleTor.Modules.ControlPointModule { DeviceLock = "Attic" }, "Panel4");
             Host.Start("", "", 20, 10);
-            WaitFor("panel.HeaderStatus", "Room Not Selected", 30);
+            WaitLoaded(0);
         }
 
         /// <summary>Stops the gateway and starts a new one on the same port from the seed, changed as given.</summary>
@@ -123,6 +123,14 @@ namespace IxleTor.Tests
         public void WaitAfter(int mark, string entry, int seconds = 10)
         {
             Until(() => signals.IndexOf(entry, Math.Min(mark, signals.Count)) >= 0, seconds, entry);
+        }
+
+        /// <summary>Waits until, after the mark, the driver has loaded the rooms and the panel shows its room or none.</summary>
+        public void WaitLoaded(int mark)
+        {
+            string[] passing = { "Loading...", "Searching for Gateway API...", "Disconnected", "" };
+            Until(() => signals.Skip(mark).Any(s => s.StartsWith("panel.HeaderStatus = ") && !passing.Contains(s.Substring("panel.HeaderStatus = ".Length))
+                && !s.StartsWith("panel.HeaderStatus = Error")), 30, "the rooms loaded");
         }
 
         public void Call(string line)
