@@ -637,15 +637,16 @@ namespace ZaltaLioGateway
             ["audio.tracks"] = new[] { "md.track." }, ["audio.album"] = new[] { "md.album." }, ["audio.playlist"] = new[] { "md.playlist." }
         };
 
-        /// <summary>Every item of the service whose name holds the text and whose class is the kind searched for.</summary>
+        /// <summary>Every item of the service whose name, artist or album holds the text and whose class is the kind searched for.</summary>
         private List<JObject> Match(string serviceId, string searchClass, string text)
         {
             string service = "." + ((string)media[serviceId]["class"]).Substring("md.".Length);
             return media.Properties().Where(item =>
             {
                 string itemClass = (string)item.Value["class"];
+                string words = string.Join(" ", item.Value["name"], item.Value["album"], item.Value["album_artist"], string.Join(" ", item.Value["artist"] ?? new JArray()));
                 return itemClass.EndsWith(service) && searchClasses[searchClass].Any(itemClass.StartsWith)
-                    && ((string)item.Value["name"]).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
+                    && words.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
             }).Select(item => Child(item.Name)).ToList();
         }
 

@@ -295,6 +295,7 @@ namespace IxleTor
             if (count == 0)
             {
                 Tools.log?.PrintCP(cpId, "No search results");
+                service.search.FinishPageLoading(cpId);
                 return;
             }
 

@@ -60,7 +60,7 @@ namespace IxleTor
             => LoadTab(cpId, CPHub.Tidal.tabs.GetWhatsNewId(cpId), "audio.whatsnew", "What's New");
 
         public void MyMixes(string cpId)
-            => LoadTab(cpId, CPHub.Tidal.tabs.GetWhatsNewId(cpId), "audio.mymixes", "My Mixes");
+            => LoadTab(cpId, CPHub.Tidal.tabs.GetMyMixesId(cpId), "audio.mymixes", "My Mixes");
 
         public void TidalRising(string cpId)
             => LoadTab(cpId, CPHub.Tidal.tabs.GetTidalRisingId(cpId), "audio.rising", "TIDAL Rising");
@@ -195,6 +195,7 @@ namespace IxleTor
             if (count == 0)
             {
                 Tools.log?.PrintCP(cpId, "No search results");
+                service.search.FinishPageLoading(cpId);
                 return;
             }
             switch (results[0]["class"].ToString())

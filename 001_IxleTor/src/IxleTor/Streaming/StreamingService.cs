@@ -1168,7 +1168,7 @@ namespace IxleTor {
             //from is the start point of the result set
             int from = currentPage * service.MaxSearchPageSize( cpId );
 
-            gwClient.MediaMatch( sessionName, controlPointId, service.GetServiceId(cpId), service.search.GetActiveSearchType(cpId), service.search.GetActiveSearch( cpId ), from, CPHub.Tidal.MaxSearchPageSize( cpId ));
+            gwClient.MediaMatch( sessionName, controlPointId, service.GetServiceId(cpId), service.search.GetActiveSearchType(cpId), service.search.GetActiveSearch( cpId ), from, service.MaxSearchPageSize( cpId ));
         }
 
         public bool SearchPagingAvailable( string cpId ) {
@@ -1361,9 +1361,9 @@ namespace IxleTor {
             string sessionName = service.GetBrowseTag( cpId);
             string controlPointId = Tools.session.GetId(sessionName);
 
-            int from = page * service.MaxBrowseContainers( cpId);
+            int from = page * service.MaxBrowsePageSize( cpId);
 
-            gwClient.MediaBrowse(sessionName, controlPointId, containerId, from, service.MaxBrowseContainers( cpId));
+            gwClient.MediaBrowse(sessionName, controlPointId, containerId, from, service.MaxBrowsePageSize( cpId));
         }
 
         // Called from click handler
