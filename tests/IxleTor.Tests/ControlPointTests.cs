@@ -31,7 +31,7 @@ namespace IxleTor.Tests
         private void ShowsPlaying(string room)
         {
             JObject state = system.Gateway.Room(room);
-            system.WaitFor("panel.MetadataLine1", (string)state["queue"][(int?)state["position"] ?? 0]["name"]);
+            system.WaitFor("panel.MetadataLine1", System.Net.WebUtility.HtmlEncode((string)state["queue"][(int?)state["position"] ?? 0]["name"]));
         }
 
         [Fact]

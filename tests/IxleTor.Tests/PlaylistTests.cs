@@ -14,6 +14,12 @@ namespace IxleTor.Tests
             this.system = system;
         }
 
+        /// <summary>A queue entry's name as the panel shows it.</summary>
+        private static string Shown(JToken entry)
+        {
+            return System.Net.WebUtility.HtmlEncode((string)entry["name"]);
+        }
+
         private JArray Queue(string room)
         {
             return (JArray)system.Gateway.Room(room)["queue"];
@@ -33,7 +39,7 @@ namespace IxleTor.Tests
             system.WaitAfter(mark, $"panel.HeaderStatus = {name}");
             int pages = (Queue(name).Count + 4) / 5;
             system.WaitAfter(mark, $"playlist.PageInfo = Page 1 of {pages}");
-            system.WaitFor("playlist.ListLine1[1]", (string)Queue(name)[0]["name"]);
+            system.WaitFor("playlist.ListLine1[1]", Shown(Queue(name)[0]));
             Loaded();
         }
 
@@ -51,13 +57,13 @@ namespace IxleTor.Tests
             int mark = system.Mark();
             system.Call("playlist NextPage");
             system.WaitAfter(mark, "playlist.PageInfo = Page 2 of 3");
-            system.WaitFor("playlist.ListLine1[1]", (string)queue[5]["name"]);
+            system.WaitFor("playlist.ListLine1[1]", Shown(queue[5]));
             Assert.Equal("1", system.Latest("playlist.PrevPageAvailable"));
             Loaded();
 
             system.Call("playlist PrevPage");
             system.WaitAfter(mark, "playlist.PageInfo = Page 1 of 3");
-            system.WaitFor("playlist.ListLine1[1]", (string)queue[0]["name"]);
+            system.WaitFor("playlist.ListLine1[1]", Shown(queue[0]));
         }
 
         [Fact]
@@ -67,10 +73,10 @@ namespace IxleTor.Tests
             JArray queue = Queue("Living Room");
             int mark = system.Mark();
             system.Call("playlist NextPage");
-            system.WaitAfter(mark, $"playlist.ListLine1[1] = {queue[5]["name"]}");
+            system.WaitAfter(mark, $"playlist.ListLine1[1] = {Shown(queue[5])}");
             Loaded();
             system.Call("playlist NextPage");
-            system.WaitAfter(mark, $"playlist.ListLine1[1] = {queue[10]["name"]}");
+            system.WaitAfter(mark, $"playlist.ListLine1[1] = {Shown(queue[10])}");
             Loaded();
             Assert.Equal("Page 3 of 3", system.Latest("playlist.PageInfo"));
             Assert.Equal("0", system.Latest("playlist.NextPageAvailable"));
@@ -87,7 +93,7 @@ namespace IxleTor.Tests
         {
             ShowFirstPage(1, "Living Room");
             system.Call("playlist ListSelect 3");
-            system.WaitFor("panel.MetadataLine1", (string)Queue("Living Room")[2]["name"]);
+            system.WaitFor("panel.MetadataLine1", Shown(Queue("Living Room")[2]));
             Assert.Equal(2, (int)system.Gateway.Room("Living Room")["position"]);
 
             bool favourite = (bool?)Queue("Living Room")[1]["isFavourite"] ?? false;
@@ -99,40 +105,40 @@ namespace IxleTor.Tests
         [Fact]
         public void P3EditMovesAndDeletesTheChosenItem()
         {
-            ShowFirstPage(6, "Office");
-            string moved = (string)Queue("Office")[2]["id"];
+            ShowFirstPage(1, "Living Room");
+            string moved = (string)Queue("Living Room")[2]["id"];
             system.Call("playlist EditToggle");
             system.WaitFor("playlist.EditActive", "1");
             system.Call("playlist ListSelect 3");
             system.WaitFor("playlist.EditSelected[3]", "1");
 
             system.Call("playlist MoveUp");
-            system.Until(() => (string)Queue("Office")[1]["id"] == moved, 10, "the move up");
+            system.Until(() => (string)Queue("Living Room")[1]["id"] == moved, 10, "the move up");
             system.WaitFor("playlist.EditSelected[2]", "1");
             Loaded();
             system.Call("playlist MoveUp");
-            system.Until(() => (string)Queue("Office")[0]["id"] == moved, 10, "the second move up");
+            system.Until(() => (string)Queue("Living Room")[0]["id"] == moved, 10, "the second move up");
             system.WaitFor("playlist.EditSelected[1]", "1");
             Loaded();
             system.Call("playlist MoveDown");
-            system.Until(() => (string)Queue("Office")[1]["id"] == moved, 10, "the move down");
+            system.Until(() => (string)Queue("Living Room")[1]["id"] == moved, 10, "the move down");
             system.WaitFor("playlist.EditSelected[2]", "1");
             Loaded();
             system.Call("playlist MoveToEnd");
-            system.Until(() => (string)Queue("Office").Last["id"] == moved, 10, "the move to end");
+            system.Until(() => (string)Queue("Living Room").Last["id"] == moved, 10, "the move to end");
 
             system.WaitFor("playlist.EditSelectedAny", "0");
-            system.WaitFor("playlist.ListLine1[4]", (string)Queue("Office")[3]["name"]);
+            system.WaitFor("playlist.ListLine1[4]", Shown(Queue("Living Room")[3]));
             Loaded();
-            string deleted = (string)Queue("Office")[3]["id"];
+            string deleted = (string)Queue("Living Room")[3]["id"];
             system.Call("playlist ListSelect 4");
             system.WaitFor("playlist.EditSelected[4]", "1");
             system.Call("playlist MoveToTop");
-            system.Until(() => (string)Queue("Office")[0]["id"] == deleted, 10, "the move to top");
+            system.Until(() => (string)Queue("Living Room")[0]["id"] == deleted, 10, "the move to top");
             system.WaitFor("playlist.EditSelected[1]", "1");
             Loaded();
             system.Call("playlist Delete");
-            system.Until(() => Queue("Office").All(entry => (string)entry["id"] != deleted), 10, "the delete");
+            system.Until(() => Queue("Living Room").All(entry => (string)entry["id"] != deleted), 10, "the delete");
             system.Call("playlist EditToggle");
             system.WaitFor("playlist.EditActive", "0");
         }

@@ -133,6 +133,14 @@ namespace IxleTor.Tests
                 && !s.StartsWith("panel.HeaderStatus = Error")), 30, "the rooms loaded");
         }
 
+        public List<string> SignalsAfter(int mark)
+        {
+            lock (signals)
+            {
+                return signals.Skip(mark).ToList();
+            }
+        }
+
         public void Call(string line)
         {
             Host.Call(line);
