@@ -1,7 +1,8 @@
 // Stand-in for the streaming system's gateway server and its players: serves the gateway's WebSocket JSON API
 // on 127.0.0.1, answers the discovery query on UDP 127.0.0.1:5353 and listens as the players' LPEC port
 // (TCP 127.0.0.1:23). Its system comes from the seed (system.json); every answer is built from the request and
-// the current state, and every change is pushed to the sessions subscribed to it.
+// the current state, and every change is pushed to the sessions subscribed to it. The WebSocket is served with
+// System.Net.WebSockets, which hands on each session's frames in order up to its close.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -110,12 +110,7 @@ namespace IxleTor.Tests
         public void SkipIsRefusedForARadioSource()
         {
             Select(6, "Office", 2, "Radio");
-            int requests = system.RequestMark();
-
-            system.Call("panel SkipNext");
-            system.Call("panel Play");
-            system.WaitRequest(requests, "/V2/transport/play");
-            Assert.Empty(system.Requests(requests, "/V2/transport/skip_track"));
+            system.AssertRefused("panel SkipNext", "/V2/transport/skip_track");
         }
 
         [Fact]
@@ -181,11 +176,7 @@ namespace IxleTor.Tests
             system.WaitFor("panel.MediaProgress", ((int)((float)(int)(128 / 255f * duration) / duration * 255f)).ToString());
 
             Select(6, "Office", 2, "Radio");
-            int requests = system.RequestMark();
-            system.Call("panel MediaSeek 100");
-            system.Call("panel Play");
-            system.WaitRequest(requests, "/V2/transport/play");
-            Assert.Empty(system.Requests(requests, "/V2/seek/set_position"));
+            system.AssertRefused("panel MediaSeek 100", "/V2/seek/set_position");
         }
     }
 }

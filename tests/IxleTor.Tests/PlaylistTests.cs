@@ -81,11 +81,7 @@ namespace IxleTor.Tests
             Assert.Equal("Page 3 of 3", system.Latest("playlist.PageInfo"));
             Assert.Equal("0", system.Latest("playlist.NextPageAvailable"));
 
-            int requests = system.RequestMark();
-            system.Call("playlist NextPage");
-            system.Call("panel Play");
-            system.WaitRequest(requests, "/V2/transport/play");
-            Assert.Empty(system.Requests(requests, "/V2/playlist/browse"));
+            system.AssertRefused("playlist NextPage", "/V2/playlist/browse");
         }
 
         [Fact]
@@ -102,6 +98,15 @@ namespace IxleTor.Tests
             system.Until(() => ((bool?)Queue("Living Room")[1]["isFavourite"] ?? false) != favourite, 10, "the favourite");
         }
 
+        /// <summary>Makes the edit, waits until the gateway's queue shows it and the panel keeps the item chosen on its row.</summary>
+        private void Edit(string edit, System.Func<JArray, bool> done, int row)
+        {
+            system.Call($"playlist {edit}");
+            system.Until(() => done(Queue("Living Room")), 10, edit);
+            system.WaitFor($"playlist.EditSelected[{row}]", "1");
+            Loaded();
+        }
+
         [Fact]
         public void P3EditMovesAndDeletesTheChosenItem()
         {
@@ -112,18 +117,9 @@ namespace IxleTor.Tests
             system.Call("playlist ListSelect 3");
             system.WaitFor("playlist.EditSelected[3]", "1");
 
-            system.Call("playlist MoveUp");
-            system.Until(() => (string)Queue("Living Room")[1]["id"] == moved, 10, "the move up");
-            system.WaitFor("playlist.EditSelected[2]", "1");
-            Loaded();
-            system.Call("playlist MoveUp");
-            system.Until(() => (string)Queue("Living Room")[0]["id"] == moved, 10, "the second move up");
-            system.WaitFor("playlist.EditSelected[1]", "1");
-            Loaded();
-            system.Call("playlist MoveDown");
-            system.Until(() => (string)Queue("Living Room")[1]["id"] == moved, 10, "the move down");
-            system.WaitFor("playlist.EditSelected[2]", "1");
-            Loaded();
+            Edit("MoveUp", queue => (string)queue[1]["id"] == moved, 2);
+            Edit("MoveUp", queue => (string)queue[0]["id"] == moved, 1);
+            Edit("MoveDown", queue => (string)queue[1]["id"] == moved, 2);
             system.Call("playlist MoveToEnd");
             system.Until(() => (string)Queue("Living Room").Last["id"] == moved, 10, "the move to end");
 
@@ -133,10 +129,7 @@ namespace IxleTor.Tests
             string deleted = (string)Queue("Living Room")[3]["id"];
             system.Call("playlist ListSelect 4");
             system.WaitFor("playlist.EditSelected[4]", "1");
-            system.Call("playlist MoveToTop");
-            system.Until(() => (string)Queue("Living Room")[0]["id"] == deleted, 10, "the move to top");
-            system.WaitFor("playlist.EditSelected[1]", "1");
-            Loaded();
+            Edit("MoveToTop", queue => (string)queue[0]["id"] == deleted, 1);
             system.Call("playlist Delete");
             system.Until(() => Queue("Living Room").All(entry => (string)entry["id"] != deleted), 10, "the delete");
             system.Call("playlist EditToggle");

@@ -71,6 +71,16 @@ namespace IxleTor.Tests
             }
         }
 
+        /// <summary>Makes the call, then "panel Play" as a barrier, and asserts that the call sent no request with that path.</summary>
+        public void AssertRefused(string call, string path)
+        {
+            int requests = RequestMark();
+            Call(call);
+            Call("panel Play");
+            WaitRequest(requests, "/V2/transport/play");
+            Assert.Empty(Requests(requests, path));
+        }
+
         public List<string> RequestPaths(int mark)
         {
             lock (signals)
