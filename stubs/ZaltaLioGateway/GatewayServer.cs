@@ -9,12 +9,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Net.WebSockets;
-using System.Threading;
 
 namespace ZaltaLioGateway
 {
@@ -34,6 +34,7 @@ namespace ZaltaLioGateway
         public int Port { get; private set; }
         public event Action<JObject> RequestReceived;
         public event Action<string> LpecReceived;
+        public event Action LpecConnected;
 
         public GatewayServer(JObject seed)
         {
@@ -60,6 +61,14 @@ namespace ZaltaLioGateway
             lock (stateLock)
             {
                 return (JObject)rooms[name].DeepClone();
+            }
+        }
+
+        public List<string> RoomNames()
+        {
+            lock (stateLock)
+            {
+                return rooms.Keys.ToList();
             }
         }
 
@@ -218,6 +227,7 @@ namespace ZaltaLioGateway
                 {
                     return;
                 }
+                LpecConnected?.Invoke();
                 _ = Task.Run(() => ServeLpec(client));
             }
         }
@@ -257,6 +267,7 @@ namespace ZaltaLioGateway
             string tag = (string)request["tag"];
             string roomName = (string)request["room"];
             Console.WriteLine($"[gateway] {request.ToString(Formatting.None)}");
+            RequestReceived?.Invoke(request);
 
             lock (stateLock)
             {
@@ -282,8 +293,6 @@ namespace ZaltaLioGateway
                     Command(session, request, path, tag, room);
                 }
             }
-
-            RequestReceived?.Invoke(request);
         }
 
         private void Command(GatewaySession session, JObject request, string path, string tag, JObject room)

@@ -87,10 +87,12 @@ namespace IxleTor.Tests
         {
             Select(1, "Living Room", 1, "Playlist");
 
+            int mark = system.Mark();
             system.Call("panel Play");
-            system.WaitFor("panel.PlayStatus", "1");
+            system.WaitAfter(mark, "panel.PlayStatus = 1");
+            mark = system.Mark();
             system.Call("panel PlayPauseToggle");
-            system.WaitFor("panel.PauseStatus", "1");
+            system.WaitAfter(mark, "panel.PauseStatus = 1");
             Assert.Equal("pause", (string)system.Gateway.Room("Living Room")["transport_state"]);
 
             int position = (int?)system.Gateway.Room("Living Room")["position"] ?? 0;

@@ -30,6 +30,7 @@ namespace IxleTor.Tests
                 Assert.Equal(names[i].EndsWith("Patio") ? "0" : "1", system.Latest($"driver.RoomStandbyStatus[{i + 1}]"));
             }
             Assert.Equal("panel.HeaderStatus = Room Not Selected", system.Signals().First(s => s.StartsWith("panel.HeaderStatus = R")));
+            Assert.True(system.Signals().Count(s => s == "gateway.LpecConnected") >= names.Length);
         }
 
         [Fact]

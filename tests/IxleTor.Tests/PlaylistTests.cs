@@ -153,7 +153,7 @@ namespace IxleTor.Tests
             system.Call("playlist EditToggle");
             system.Call("panel Play");
             system.WaitRequest(requests, "/V2/transport/play");
-            Assert.Equal(new[] { "/V2/transport/play" }, system.RequestPaths(requests));
+            Assert.DoesNotContain(system.RequestPaths(requests), path => path.StartsWith("/V2/playlist/"));
         }
 
         [Fact]

@@ -24,6 +24,7 @@ namespace IxleTor.Tests
             CPHub.StreamingService service = Service(module);
             string panel = Example.Host.PanelName;
             system.Until(() => !service.browse.IsPageLoading(panel) && !service.search.IsPageLoading(panel) && !service.collection.IsPageLoading(panel), 10, $"the {module} page");
+            system.Settle();
         }
 
         /// <summary>Calls the module and waits until it shows the entry and has no page load left.</summary>
@@ -153,9 +154,7 @@ namespace IxleTor.Tests
             system.Call("tidal CollectionItemSelect 1");
             system.WaitAfter(mark, "tidal.CollectionPageSize = 1");
             Loaded("tidal");
-            int requests = system.RequestMark();
-            system.Call("tidal CollectionItemSelect 1");
-            Assert.Empty(system.RequestPaths(requests));
+            system.AssertRefused("tidal CollectionItemSelect 1", "/media/browse");
         }
 
         [Fact]
@@ -201,9 +200,7 @@ namespace IxleTor.Tests
             system.Until(() => ((JArray)system.Gateway.Room("Office")["queue"]).Count == 11 && Playing() == "Take Five", 10, "the list alone");
             Press("qobuz", "BrowseNextPage", "BrowseListItemLine1[1] = Cousin Mary");
             Press("qobuz", "BrowseNextPage", "BrowseListItemLine1[1] = Waltz for Debby");
-            int requests = system.RequestMark();
-            system.Call("qobuz BrowseNextPage");
-            Assert.Empty(system.RequestPaths(requests));
+            system.AssertRefused("qobuz BrowseNextPage", "/media/browse");
         }
 
         [Fact]

@@ -22,6 +22,7 @@ namespace IxleTor.Tests
             Environment.SetEnvironmentVariable("CRESTRON_MULTICAST_TARGET", "127.0.0.1");
             Gateway = new GatewayServer(GatewayServer.LoadSeed());
             Gateway.RequestReceived += Record;
+            Gateway.LpecConnected += LpecConnected;
             Gateway.Start(GatewayServer.FreePort());
 
             Host.Signal += (signal, index, value) =>
@@ -50,7 +51,17 @@ namespace IxleTor.Tests
             int port = Gateway.Port;
             Gateway = new GatewayServer(seed);
             Gateway.RequestReceived += Record;
+            Gateway.LpecConnected += LpecConnected;
             Gateway.Start(port);
+        }
+
+        private void LpecConnected()
+        {
+            lock (signals)
+            {
+                signals.Add("gateway.LpecConnected");
+                Monitor.PulseAll(signals);
+            }
         }
 
         private void Record(Newtonsoft.Json.Linq.JObject request)
@@ -69,6 +80,29 @@ namespace IxleTor.Tests
             {
                 return requests.Skip(mark).Where(r => (string)r["requestPath"] == path).ToList();
             }
+        }
+
+        /// <summary>Waits until the driver has handled every answer to what it asked for: the gateway answers in order, so
+        /// once the panel shows the push that follows a volume request, all earlier answers are in. It asks again until a
+        /// round brings no other request. Without a selected room there is nothing to wait for.</summary>
+        public void Settle()
+        {
+            string room = Latest("panel.SubHeaderStatus");
+            room = string.IsNullOrEmpty(room) ? Latest("panel.HeaderStatus") : room;
+            if (Gateway.RoomNames().All(name => name != room))
+            {
+                return;
+            }
+            int before;
+            do
+            {
+                before = RequestMark();
+                int volume = (int)Gateway.Room(room)["volume"];
+                int mark = Mark();
+                Call($"panel VolumeAbs {volume}");
+                WaitAfter(mark, $"panel.VolumeStatus = {volume}");
+            }
+            while (RequestPaths(before).Any(path => path != "/V2/volume/set_vol"));
         }
 
         /// <summary>Makes the call, then "panel Play" as a barrier, and asserts that the call sent no request with that path.</summary>
@@ -135,12 +169,15 @@ namespace IxleTor.Tests
             Until(() => signals.IndexOf(entry, Math.Min(mark, signals.Count)) >= 0, seconds, entry);
         }
 
-        /// <summary>Waits until, after the mark, the driver has loaded the rooms and the panel shows its room or none.</summary>
+        /// <summary>Waits until, after the mark, the driver has loaded the rooms, the panel shows its room or none, the
+        /// players' connections are open and every answer to what the load asked for is in.</summary>
         public void WaitLoaded(int mark)
         {
             string[] passing = { "Loading...", "Searching for Gateway API...", "Disconnected", "" };
             Until(() => signals.Skip(mark).Any(s => s.StartsWith("panel.HeaderStatus = ") && !passing.Contains(s.Substring("panel.HeaderStatus = ".Length))
                 && !s.StartsWith("panel.HeaderStatus = Error")), 30, "the rooms loaded");
+            Until(() => signals.Skip(mark).Count(s => s == "gateway.LpecConnected") >= 6, 10, "the players connected");
+            Settle();
         }
 
         public List<string> SignalsAfter(int mark)
