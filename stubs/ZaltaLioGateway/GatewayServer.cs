@@ -5,6 +5,7 @@
 // System.Net.WebSockets, which hands on each session's frames in order up to its close.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -86,17 +87,17 @@ namespace ZaltaLioGateway
             http = new HttpListener();
             http.Prefixes.Add($"http://127.0.0.1:{port}/");
             http.Start();
-            Task.Run(AcceptSessions);
+            Task.Run(() => Listen(http.GetContextAsync, AcceptSession));
 
             discovery = new UdpClient();
             discovery.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             discovery.Client.Bind(new IPEndPoint(IPAddress.Loopback, 5353));
-            Task.Run(AnswerDiscovery);
+            Task.Run(() => Listen(discovery.ReceiveAsync, AnswerDiscovery));
 
             lpec = new TcpListener(IPAddress.Loopback, 23);
             lpec.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             lpec.Start();
-            Task.Run(AcceptLpec);
+            Task.Run(() => Listen(lpec.AcceptTcpClientAsync, AcceptLpec));
         }
 
         /// <summary>Stops serving: every open session is dropped as when the gateway is lost.</summary>
@@ -121,32 +122,38 @@ namespace ZaltaLioGateway
             return port;
         }
 
-        private async Task AcceptSessions()
+        /// <summary>Hands on what the listener receives, one at a time, until the listener is closed.</summary>
+        private static async Task Listen<T>(Func<Task<T>> receive, Func<T, Task> handle)
         {
             while (true)
             {
-                HttpListenerContext context;
+                T received;
                 try
                 {
-                    context = await http.GetContextAsync();
+                    received = await receive();
                 }
-                catch (Exception ex) when (ex is ObjectDisposedException || ex is HttpListenerException)
+                catch (Exception ex) when (ex is ObjectDisposedException || ex is Win32Exception)
                 {
                     return;
                 }
-                if (!context.Request.IsWebSocketRequest)
-                {
-                    context.Response.StatusCode = 400;
-                    context.Response.Close();
-                    continue;
-                }
-                var session = new GatewaySession((await context.AcceptWebSocketAsync(null)).WebSocket);
-                lock (stateLock)
-                {
-                    sessions.Add(session);
-                }
-                _ = Task.Run(() => Serve(session));
+                await handle(received);
             }
+        }
+
+        private async Task AcceptSession(HttpListenerContext context)
+        {
+            if (!context.Request.IsWebSocketRequest)
+            {
+                context.Response.StatusCode = 400;
+                context.Response.Close();
+                return;
+            }
+            var session = new GatewaySession((await context.AcceptWebSocketAsync(null)).WebSocket);
+            lock (stateLock)
+            {
+                sessions.Add(session);
+            }
+            _ = Task.Run(() => Serve(session));
         }
 
         /// <summary>Handles the session's frames one at a time, in the order they arrive, until it closes.</summary>
@@ -190,46 +197,22 @@ namespace ZaltaLioGateway
             }
         }
 
-        private async Task AnswerDiscovery()
+        private async Task AnswerDiscovery(UdpReceiveResult query)
         {
-            while (true)
+            string text = Encoding.ASCII.GetString(query.Buffer);
+            if (text.Contains("gateway-peldevio") || text.Contains("zaltalio"))
             {
-                UdpReceiveResult query;
-                try
-                {
-                    query = await discovery.ReceiveAsync();
-                }
-                catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
-                {
-                    return;
-                }
-
-                string text = Encoding.ASCII.GetString(query.Buffer);
-                if (text.Contains("gateway-peldevio") || text.Contains("zaltalio"))
-                {
-                    Console.WriteLine($"[discovery] query from {query.RemoteEndPoint}, answering with port {Port}");
-                    byte[] answer = Encoding.ASCII.GetBytes(new JObject { ["service"] = "zaltalio", ["address"] = "127.0.0.1", ["port"] = Port }.ToString(Formatting.None));
-                    await discovery.SendAsync(answer, answer.Length, query.RemoteEndPoint);
-                }
+                Console.WriteLine($"[discovery] query from {query.RemoteEndPoint}, answering with port {Port}");
+                byte[] answer = Encoding.ASCII.GetBytes(new JObject { ["service"] = "zaltalio", ["address"] = "127.0.0.1", ["port"] = Port }.ToString(Formatting.None));
+                await discovery.SendAsync(answer, answer.Length, query.RemoteEndPoint);
             }
         }
 
-        private async Task AcceptLpec()
+        private Task AcceptLpec(TcpClient client)
         {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await lpec.AcceptTcpClientAsync();
-                }
-                catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
-                {
-                    return;
-                }
-                LpecConnected?.Invoke();
-                _ = Task.Run(() => ServeLpec(client));
-            }
+            LpecConnected?.Invoke();
+            _ = Task.Run(() => ServeLpec(client));
+            return Task.CompletedTask;
         }
 
         private void ServeLpec(TcpClient client)
@@ -476,15 +459,17 @@ namespace ZaltaLioGateway
                     break;
                 case "metadata":
                     JObject item = NowPlaying(room);
+                    string type = (string)source["type"];
+                    bool track = item != null && type == "Playlist";
                     status["metadata"] = new JObject
                     {
-                        ["line_1"] = (string)item?["name"] ?? ((string)source["type"] == "Playlist" || (string)source["type"] == "Radio" ? "" : (string)source["display_name"]),
+                        ["line_1"] = (string)item?["name"] ?? (type == "Playlist" || type == "Radio" ? "" : (string)source["display_name"]),
                         ["line_2"] = item?["artist"] != null ? string.Join(", ", item["artist"]) : (string)item?["description"] ?? "",
                         ["line_3"] = (string)item?["album"] ?? "",
                         ["art_uri"] = (string)item?["art_uri"] ?? "",
-                        ["audio_format"] = item != null && (string)source["type"] == "Playlist" ? "FLAC" : "",
-                        ["sample_rate"] = item != null && (string)source["type"] == "Playlist" ? "44.1kHz" : "",
-                        ["bit_depth"] = item != null && (string)source["type"] == "Playlist" ? "16 bits" : ""
+                        ["audio_format"] = track ? "FLAC" : "",
+                        ["sample_rate"] = track ? "44.1kHz" : "",
+                        ["bit_depth"] = track ? "16 bits" : ""
                     };
                     break;
                 case "sources":
