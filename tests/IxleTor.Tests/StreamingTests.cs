@@ -67,6 +67,11 @@ namespace IxleTor.Tests
             Loaded(module);
         }
 
+        private int QueueLength()
+        {
+            return ((JArray)system.Gateway.Room("Office")["queue"]).Count;
+        }
+
         private string Playing()
         {
             JObject room = system.Gateway.Room("Office");
@@ -99,9 +104,9 @@ namespace IxleTor.Tests
             system.Call("tidal BrowseListItemSelect 2");
             system.Until(() => Playing() == "Goodbye Pork Pie Hat", 10, "the track playing");
 
-            int length = ((JArray)system.Gateway.Room("Office")["queue"]).Count;
+            int length = QueueLength();
             system.Call("tidal BrowseActivePlayLater");
-            system.Until(() => ((JArray)system.Gateway.Room("Office")["queue"]).Count == length + 9, 10, "the list queued");
+            system.Until(() => QueueLength() == length + 9, 10, "the list queued");
 
             Tab("tidal", "MyMixes", "My Mixes", "MyTidal", "BrowseContainerName[1] = My Daily Discovery");
         }
@@ -138,11 +143,11 @@ namespace IxleTor.Tests
             Press("tidal", "CollectionItemSelect 2", "CollectionItemLine1[1] = Kind of Blue");
             Press("tidal", "CollectionItemSelect 1", "CollectionItemLine1[5] = Flamenco Sketches");
 
-            int length = ((JArray)system.Gateway.Room("Office")["queue"]).Count;
+            int length = QueueLength();
             system.Call("tidal CollectionActivePlayLater");
-            system.Until(() => ((JArray)system.Gateway.Room("Office")["queue"]).Count == length + 5, 10, "the album queued");
+            system.Until(() => QueueLength() == length + 5, 10, "the album queued");
             system.Call("tidal CollectionActiveClearAndPlay");
-            system.Until(() => ((JArray)system.Gateway.Room("Office")["queue"]).Count == 5 && Playing() == "So What", 10, "the album alone");
+            system.Until(() => QueueLength() == 5 && Playing() == "So What", 10, "the album alone");
         }
 
         [Fact]
@@ -170,10 +175,10 @@ namespace IxleTor.Tests
             system.Call("tidal ActionsSetToPin 6");
             system.Until(() => (string)system.Gateway.Room("Office")["pins"][5]["id"] == "t15", 10, "the pin");
             system.Call("tidal ActionsClearAndPlay");
-            system.Until(() => ((JArray)system.Gateway.Room("Office")["queue"]).Count == 1 && Playing() == "Moanin'", 10, "the track alone");
+            system.Until(() => QueueLength() == 1 && Playing() == "Moanin'", 10, "the track alone");
             system.Call("tidal ActionsPlayLater");
             system.Call("tidal ActionsPlayNext");
-            system.Until(() => ((JArray)system.Gateway.Room("Office")["queue"]).Count == 3, 10, "the track queued twice");
+            system.Until(() => QueueLength() == 3, 10, "the track queued twice");
             system.Call("tidal ActionsReturn");
 
             int mark = system.Mark();
@@ -197,7 +202,7 @@ namespace IxleTor.Tests
             system.Call("qobuz BrowseListItemSelect 3");
             system.Until(() => Playing() == "Strange Meadow Lark", 10, "the track playing");
             system.Call("qobuz BrowseActiveClearAndPlay");
-            system.Until(() => ((JArray)system.Gateway.Room("Office")["queue"]).Count == 11 && Playing() == "Take Five", 10, "the list alone");
+            system.Until(() => QueueLength() == 11 && Playing() == "Take Five", 10, "the list alone");
             Press("qobuz", "BrowseNextPage", "BrowseListItemLine1[1] = Cousin Mary");
             Press("qobuz", "BrowseNextPage", "BrowseListItemLine1[1] = Waltz for Debby");
             system.AssertRefused("qobuz BrowseNextPage", "/media/browse");
@@ -238,9 +243,9 @@ namespace IxleTor.Tests
             Loaded("qobuz");
             system.WaitFor("qobuz.CollectionItemLine1[1]", "Blue Train");
 
-            int length = ((JArray)system.Gateway.Room("Office")["queue"]).Count;
+            int length = QueueLength();
             system.Call("qobuz CollectionActivePlayLater");
-            system.Until(() => ((JArray)system.Gateway.Room("Office")["queue"]).Count == length + 1, 10, "the album queued");
+            system.Until(() => QueueLength() == length + 1, 10, "the album queued");
             Press("qobuz", "CollectionItemAction 1", "ActionsLine1 = Blue Train");
             system.Call("qobuz ActionsPlayNow");
             system.Until(() => Playing() == "Blue Train", 10, "the track playing");
@@ -263,10 +268,10 @@ namespace IxleTor.Tests
             system.Call("qobuz ActionsSetToPin 6");
             system.Until(() => (string)system.Gateway.Room("Office")["pins"][5]["id"] == "qobuz-pl-late", 10, "the pin");
             system.Call("qobuz ActionsClearAndPlay");
-            system.Until(() => ((JArray)system.Gateway.Room("Office")["queue"]).Count == 3 && Playing() == "Waltz for Debby", 10, "the playlist alone");
+            system.Until(() => QueueLength() == 3 && Playing() == "Waltz for Debby", 10, "the playlist alone");
             system.Call("qobuz ActionsPlayNext");
             system.Call("qobuz ActionsPlayLater");
-            system.Until(() => ((JArray)system.Gateway.Room("Office")["queue"]).Count == 9, 10, "the playlist queued twice");
+            system.Until(() => QueueLength() == 9, 10, "the playlist queued twice");
             system.Call("qobuz ActionsReturn");
         }
     }

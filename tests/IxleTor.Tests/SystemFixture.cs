@@ -196,11 +196,17 @@ namespace IxleTor.Tests
         /// <summary>Waits until the signal's latest value is the one given.</summary>
         public void WaitFor(string key, string value, int seconds = 10)
         {
-            Until(() => latest.TryGetValue(key, out string now) && now == value, seconds, $"{key} = {value} (is {Latest(key)})");
+            Until(() => latest.TryGetValue(key, out string now) && now == value, seconds, () => $"{key} = {value} (is {Latest(key)})");
         }
 
         /// <summary>Waits until the condition holds; it is checked under the signal lock after every signal.</summary>
         public void Until(Func<bool> condition, int seconds, string what)
+        {
+            Until(condition, seconds, () => what);
+        }
+
+        /// <summary>As Until, saying what it waited for as things stand when it times out.</summary>
+        private void Until(Func<bool> condition, int seconds, Func<string> what)
         {
             DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
             lock (signals)
@@ -210,7 +216,7 @@ namespace IxleTor.Tests
                     TimeSpan left = deadline - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero)
                     {
-                        Assert.Fail($"Timed out waiting for {what}");
+                        Assert.Fail($"Timed out waiting for {what()}");
                     }
                     Monitor.Wait(signals, left < TimeSpan.FromMilliseconds(200) ? left : TimeSpan.FromMilliseconds(200));
                 }
