@@ -76,6 +76,21 @@ namespace IxleTor.Tests
         }
 
         [Fact]
+        public void APageChangeAfterAReturnPagesTheListReturnedTo()
+        {
+            BrowseRadio();
+            int mark = system.Mark();
+            system.Call("airable BrowseListSelect 1");
+            system.WaitAfter(mark, "airable.BrowseListLine1[2] = Smooth Jazz Radio");
+            Loaded();
+            system.Call("airable BrowseReturn");
+            system.WaitAfter(mark, "airable.BrowseHeader = Radio");
+            system.Call("airable BrowseNextPage");
+            system.WaitAfter(mark, "airable.BrowseListLine1[2] = Soul Radio");
+            Loaded();
+        }
+
+        [Fact]
         public void A2SearchFindsMatchesOpensListsAndPlays()
         {
             BrowseRadio();

@@ -191,6 +191,33 @@ namespace IxleTor.Tests
             Assert.Empty(system.Requests(requests, "/media/favourite"));
         }
 
+        /// <summary>Toggles the item's favourite on its actions page, returns and opens the page again: it shows the new status.</summary>
+        private void FavouriteKept(string action, string name)
+        {
+            Press("tidal", action, $"ActionsLine1 = {name}");
+            string status = system.Latest("tidal.ActionsFavouriteStatus");
+            system.Call("tidal ActionsFavouriteToggle");
+            system.Call("tidal ActionsReturn");
+            Press("tidal", action, $"ActionsLine1 = {name}");
+            Assert.NotEqual(status, system.Latest("tidal.ActionsFavouriteStatus"));
+        }
+
+        [Fact]
+        public void AFavouriteSetFromACollectionOrASearchCollectionIsKept()
+        {
+            InOffice();
+            Loaded("tidal");
+            system.Call("tidal Search");
+            system.Call("tidal SearchNew kind");
+            Loaded("tidal");
+            Press("tidal", "SearchAlbums", "SearchListCollectionLine1[1] = Kind of Blue");
+            FavouriteKept("SearchListAction 1", "Kind of Blue");
+            system.Call("tidal SearchListCollectionSelect 1");
+            Loaded("tidal");
+            system.WaitFor("tidal.CollectionItemLine1[2]", "Freddie Freeloader");
+            FavouriteKept("CollectionItemAction 2", "Freddie Freeloader");
+        }
+
         [Fact]
         public void S1QobuzTabsBrowsePageAndPlay()
         {

@@ -172,6 +172,7 @@ namespace IxleTor
             JToken children = browseLevel.BrowseJson["data"]["children"];
             int count = (int)browseLevel.BrowseJson["data"]["count"];
 
+            CPHub.AirableBrowse.ActiveContainerInitialize(cpId, (string)browseLevel.BrowseJson["data"]["id"]);
             CPHub.AirableBrowse.SetHeader(cpId, browseLevel.Header);
             CPHub.AirableBrowse.ListSetTotal(cpId, (int)browseLevel.BrowseJson["data"]["total"]);
             BrowseItemsReceived(cpId, (int)browseLevel.BrowseJson["data"]["index"], count, children);

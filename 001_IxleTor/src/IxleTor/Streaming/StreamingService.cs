@@ -375,10 +375,12 @@ namespace IxleTor {
                 case "collection.activelist":
                     service.collection.SetActiveListFavouriteStatus( cpId, toggledStatus);
                     break;
+                case "collection.list":
                 case "collection.listitem":
                     service.collection.SetListItemFavouriteStatus( cpId, index, toggledStatus);
                     break;
                 case "search.listitem":
+                case "search.listcollection":
                     service.search.SetListItemFavouriteStatus( cpId, index, toggledStatus );
                     break;
 
