@@ -21,7 +21,7 @@ namespace Example
         /// <summary>Every event a module raises: module.Signal, index (0 when it is no array signal), value.</summary>
         public event Action<string, int, string> Signal;
 
-        public Host()
+        public Host(string deviceLock = "none")
         {
             var playlist = new PlaylistModule();
             var airable = new AirableModule();
@@ -34,7 +34,7 @@ namespace Example
             qobuz.SetMaxParams(6, 5, 5, 5);
 
             Add("driver", Driver, null);
-            Add("panel", new ControlPointModule { DeviceLock = "none" }, PanelName);
+            Add("panel", new ControlPointModule { DeviceLock = deviceLock }, PanelName);
             Add("playlist", playlist, PanelName);
             Add("airable", airable, PanelName);
             Add("tidal", tidal, PanelName);
@@ -81,7 +81,8 @@ namespace Example
             Driver.Initialize(ip, port, maxRooms, maxSources);
         }
 
-        /// <summary>Turns "module Method [arg]" into the public call SIMPL+ makes: ints for numbers, else the rest of the line.</summary>
+        /// <summary>Turns "module Method [arg]" into the public call SIMPL+ makes: ints for numbers, else the rest of the line
+        /// (an empty string when a method taking one string is named with nothing after it, as for an empty text field).</summary>
         public void Call(string line)
         {
             string[] words = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
@@ -93,10 +94,11 @@ namespace Example
             object module = Modules[words[0]];
             int argumentCount = words.Length - 2;
             MethodInfo method = module.GetType().GetMethods().FirstOrDefault(m => m.Name == words[1] && m.GetParameters().Length == argumentCount)
+                ?? module.GetType().GetMethods().FirstOrDefault(m => m.Name == words[1] && argumentCount == 0 && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(string))
                 ?? throw new ArgumentException($"{words[0]} has no method {words[1]} taking {argumentCount} argument(s)");
 
-            object[] arguments = argumentCount == 0 ? new object[0]
-                : new[] { method.GetParameters()[0].ParameterType == typeof(int) ? (object)int.Parse(words[2]) : words[2] };
+            object[] arguments = method.GetParameters().Length == 0 ? new object[0]
+                : new[] { method.GetParameters()[0].ParameterType == typeof(int) ? (object)int.Parse(words[2]) : argumentCount == 0 ? "" : words[2] };
             method.Invoke(module, arguments);
         }
     }
