@@ -88,6 +88,17 @@ namespace IxleTor.Tests
             system.Call("airable BrowseNextPage");
             system.WaitAfter(mark, "airable.BrowseListLine1[2] = Soul Radio");
             Loaded();
+
+            mark = system.Mark();
+            system.Call("airable BrowsePrevPage");
+            system.WaitAfter(mark, "airable.BrowseListLine1[5] = Rock Radio");
+            Loaded();
+            system.Call("airable BrowseListSelect 1");
+            system.WaitAfter(mark, "airable.BrowseListLine1[2] = Smooth Jazz Radio");
+            Loaded();
+            mark = system.Mark();
+            system.Call("airable BrowseReturn");
+            system.WaitAfter(mark, "airable.BrowseListLine1[5] = Rock Radio");
         }
 
         [Fact]

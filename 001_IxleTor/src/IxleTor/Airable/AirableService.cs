@@ -173,6 +173,7 @@ namespace IxleTor
             int count = (int)browseLevel.BrowseJson["data"]["count"];
 
             CPHub.AirableBrowse.ActiveContainerInitialize(cpId, (string)browseLevel.BrowseJson["data"]["id"]);
+            CPHub.Airable.IsPolling(cpId); // takes the flag down: the stored level is replayed, no first page is asked for
             CPHub.AirableBrowse.SetHeader(cpId, browseLevel.Header);
             CPHub.AirableBrowse.ListSetTotal(cpId, (int)browseLevel.BrowseJson["data"]["total"]);
             BrowseItemsReceived(cpId, (int)browseLevel.BrowseJson["data"]["index"], count, children);
@@ -438,6 +439,7 @@ namespace IxleTor
             }
 
             CPHub.AirableSearch.ResultsInitialize(cpId, id, type, searchArg);
+            CPHub.Airable.IsPolling(cpId); // takes the flag down: the stored level is replayed, no first page is asked for
             CPHub.AirableSearch.SetHeader(cpId, browseLevel.Header);
             CPHub.AirableSearch.ListSetTotal(cpId, (int)browseLevel.BrowseJson["data"]["total"]);
             SearchItemsReceived(cpId, (int)browseLevel.BrowseJson["data"]["index"], count, children);
