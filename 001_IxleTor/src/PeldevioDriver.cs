@@ -1529,6 +1529,8 @@ namespace IxleTor
                 // Signalled by CheckIfTopologyReady once every room has subscribed
                 if (token.WaitHandle.WaitOne(10000))
                 {
+                    // Owned by this task, so the next topology update waits until these updates are done
+                    topologyMutex.WaitOne();
                     Tools.log?.PrintRaw("==========================================================================");
                     Tools.log?.Print("All rooms ready!");
                     Tools.log?.PrintRaw("==========================================================================");

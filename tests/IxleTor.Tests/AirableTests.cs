@@ -56,9 +56,12 @@ namespace IxleTor.Tests
             system.WaitAfter(mark, "airable.BrowseListLine1[2] = Soul Radio");
             Assert.Equal("Page 2 of 2", system.Latest("airable.BrowsePageInfo"));
             Loaded();
+            system.Call("airable BrowseNextPage");
             system.Call("airable BrowsePrevPage");
             system.WaitAfter(mark, "airable.BrowseListLine1[5] = Rock Radio");
             Loaded();
+            system.Call("airable BrowsePrevPage");
+            Assert.False(CPHub.AirableBrowse.IsPageLoading(Example.Host.PanelName));
 
             system.Call("airable BrowseListSelect 1");
             system.WaitAfter(mark, "airable.BrowseListLine1[2] = Smooth Jazz Radio");
@@ -127,9 +130,15 @@ namespace IxleTor.Tests
             BrowseRadio();
             Searched("a", "airable.SearchListLine1[5] = Classic FM");
             int mark = system.Mark();
+            system.Call("airable SearchPrevPage");
             system.Call("airable SearchNextPage");
             system.WaitAfter(mark, "airable.SearchListLine1[1] = News Radio");
             Loaded();
+            system.Call("airable SearchNextPage");
+            system.WaitFor("airable.SearchPageInfo", "Page 3 of 3");
+            Loaded();
+            system.Call("airable SearchNextPage");
+            Assert.False(CPHub.AirableSearch.IsPageLoading(Example.Host.PanelName));
 
             int requests = system.RequestMark();
             ((AirableModule)system.Host.Modules["airable"]).SearchNew("");

@@ -64,6 +64,9 @@ namespace IxleTor.Tests
             system.Call("playlist PrevPage");
             system.WaitAfter(mark, "playlist.PageInfo = Page 1 of 3");
             system.WaitFor("playlist.ListLine1[1]", Shown(queue[0]));
+            Loaded();
+            system.Call("playlist PrevPage");
+            Assert.False(CPHub.PlaylistPage.IsPageLoading(Example.Host.PanelName));
         }
 
         [Fact]
@@ -82,6 +85,9 @@ namespace IxleTor.Tests
             Assert.Equal("0", system.Latest("playlist.NextPageAvailable"));
 
             system.AssertRefused("playlist NextPage", "/V2/playlist/browse");
+            mark = system.Mark();
+            system.Call("playlist PrevPage");
+            system.WaitAfter(mark, "playlist.PageInfo = Page 2 of 3");
         }
 
         [Fact]
@@ -132,6 +138,17 @@ namespace IxleTor.Tests
             Edit("MoveToTop", queue => (string)queue[0]["id"] == deleted, 1);
             system.Call("playlist Delete");
             system.Until(() => Queue("Living Room").All(entry => (string)entry["id"] != deleted), 10, "the delete");
+            Loaded();
+
+            system.Call("playlist NextPage");
+            system.WaitFor("playlist.ListLine1[1]", Shown(Queue("Living Room")[5]));
+            Loaded();
+            moved = (string)Queue("Living Room")[5]["id"];
+            system.Call("playlist ListSelect 1");
+            system.WaitFor("playlist.EditSelected[1]", "1");
+            system.Call("playlist MoveUp");
+            Assert.False(CPHub.PlaylistPage.IsEditLoading(Example.Host.PanelName));
+            system.Until(() => (string)Queue("Living Room")[4]["id"] == moved, 10, "the move up to the page before");
             system.Call("playlist EditToggle");
             system.WaitFor("playlist.EditActive", "0");
         }

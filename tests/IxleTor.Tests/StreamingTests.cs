@@ -107,8 +107,18 @@ namespace IxleTor.Tests
             int length = QueueLength();
             system.Call("tidal BrowseActivePlayLater");
             system.Until(() => QueueLength() == length + 9, 10, "the list queued");
+            system.Call("tidal BrowseNextPage");
+            Press("tidal", "BrowsePrevPage", "BrowseListItemLine1[5] = Flamenco Sketches");
+            system.Call("tidal BrowsePrevPage");
+            Assert.False(CPHub.Tidal.browse.IsPageLoading(Example.Host.PanelName));
 
             Tab("tidal", "MyMixes", "My Mixes", "MyTidal", "BrowseContainerName[1] = My Daily Discovery");
+
+            // The tabs load when their session is the last one answered
+            Tools.session.Remove(CPHub.Tidal.GetTabsTag(Example.Host.PanelName));
+            int mark = system.Mark();
+            system.Call("panel RoomSelect 1");
+            system.WaitAfter(mark, "tidal.WhatsNewAvailable = 1");
         }
 
         [Fact]
@@ -142,6 +152,9 @@ namespace IxleTor.Tests
             Assert.Equal("", system.Latest("tidal.CollectionItemLine1[3]"));
             Press("tidal", "CollectionItemSelect 2", "CollectionItemLine1[1] = Kind of Blue");
             Press("tidal", "CollectionItemSelect 1", "CollectionItemLine1[5] = Flamenco Sketches");
+            system.Call("tidal CollectionNextPage");
+            system.Call("tidal CollectionPrevPage");
+            Assert.False(CPHub.Tidal.collection.IsPageLoading(Example.Host.PanelName));
 
             int length = QueueLength();
             system.Call("tidal CollectionActivePlayLater");
@@ -253,7 +266,11 @@ namespace IxleTor.Tests
             Press("qobuz", "SearchAlbums", "SearchListCollectionLine1[2] = Blue Train");
             Press("qobuz", "SearchNew e", "SearchPageInfo = Page 1 of 2");
             Press("qobuz", "SearchTracks", "SearchListItemLine1[5] = Naima");
+            system.Call("qobuz SearchPrevPage");
             Press("qobuz", "SearchNextPage", "SearchListItemLine1[1] = Cousin Mary");
+            Press("qobuz", "SearchNextPage", "SearchListItemLine1[1] = Waltz for Debby");
+            system.Call("qobuz SearchNextPage");
+            Press("qobuz", "SearchPrevPage", "SearchListItemLine1[1] = Cousin Mary");
             system.Call("qobuz SearchListItemSelect 1");
             system.Until(() => Playing() == "Cousin Mary", 10, "the track playing");
             Press("qobuz", "SearchPlaylists", "SearchListCollectionLine1[1] = Late Night Jazz");

@@ -255,6 +255,7 @@ namespace IxleTor
                 else
                 {
                     Tools.log?.PrintCP(cpId, "Airable", "First airable page currently active. Can't go back a page");
+                    CPHub.PlaylistPage.FinishPageLoading(cpId);
                 }
             }
 
@@ -278,6 +279,7 @@ namespace IxleTor
                 else
                 {
                     Tools.log?.PrintCP(cpId, "Playlist", "Last page currently active. Can't go forward a page");
+                    CPHub.PlaylistPage.FinishPageLoading(cpId);
                 }
             }
 
@@ -495,6 +497,12 @@ namespace IxleTor
                 int listIndex = CPHub.PlaylistPage.GetActiveEditItemListIndex(cpId) - 1;
                 CPHub.PlaylistPage.SetActiveEditItemListIndex(cpId, listIndex);
                 CPHub.PlaylistPage.StartEditLoading(cpId);
+                // Clear select if item moves off the current page
+                if (listIndex < 0)
+                {
+                    CPHub.PlaylistPage.EditDeselect(cpId);
+                    CPHub.PlaylistPage.FinishEditLoading(cpId);
+                }
 
                 // Send command to move item up
                 gwClient.PlaylistMoveUp("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), id);

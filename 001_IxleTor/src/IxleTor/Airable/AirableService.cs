@@ -196,6 +196,7 @@ namespace IxleTor
             else
             {
                 Tools.log?.PrintCP(cpId, "Airable", "First airable page currently active. Can't go back a page");
+                CPHub.AirableBrowse.FinishPageLoading(cpId);
                 return;
             }
 
@@ -219,6 +220,7 @@ namespace IxleTor
             else
             {
                 Tools.log?.PrintCP(cpId, "Airable", "Last airable page currently active. Can't go forward a page");
+                CPHub.AirableBrowse.FinishPageLoading(cpId);
                 return;
             }
 
@@ -462,6 +464,7 @@ namespace IxleTor
             else
             {
                 Tools.log?.PrintCP(cpId, "Airable", "First airable page currently active. Can't go back a page");
+                CPHub.AirableSearch.FinishPageLoading(cpId);
                 return;
             }
 
@@ -485,6 +488,7 @@ namespace IxleTor
             else
             {
                 Tools.log?.PrintCP(cpId, "Airable", "Last airable page currently active. Can't go forward a page");
+                CPHub.AirableSearch.FinishPageLoading(cpId);
                 return;
             }
 

@@ -115,9 +115,8 @@ namespace IxleTor {
                     if (service.GetTabsTag(cpId) == tag) {
                         Tools.log?.PrintCP( cpId, name, "Received session id for tabs sesion: " + (string)sessionObj[ "session" ] );
                         Tools.session.StoreSessionInfo(sessionObj);
-                    }
 
-                    if (service.GetBrowseTag( cpId ) == tag) {
+                    } else if (service.GetBrowseTag( cpId ) == tag) {
                         Tools.log?.PrintCP( cpId, name, "Received session id for main sesion: " + (string)sessionObj[ "session" ] );
                         Tools.session.StoreSessionInfo( sessionObj );
 
@@ -728,6 +727,7 @@ namespace IxleTor {
 
             } else {
                 Tools.log?.PrintCP(cpId, name, "Last collection page currently active. Can't go forward a page");
+                service.collection.FinishPageLoading( cpId );
             }
         }
 
@@ -752,6 +752,7 @@ namespace IxleTor {
 
             } else {
                 Tools.log?.PrintCP(cpId, name, "First collection page currently active. Can't go back a page");
+                service.collection.FinishPageLoading( cpId );
             }
         }
 
@@ -1134,6 +1135,7 @@ namespace IxleTor {
 
             } else {
                 Tools.log?.PrintCP(cpId, name, "First tidal page currently active. Can't go back a page");
+                service.search.FinishPageLoading( cpId );
             }
         }
 
@@ -1151,6 +1153,7 @@ namespace IxleTor {
 
             } else {
                 Tools.log?.PrintCP(cpId, name, "Last tidal page currently active. Can't go forward a page");
+                service.search.FinishPageLoading( cpId );
             }
         }
 
@@ -1406,6 +1409,7 @@ namespace IxleTor {
                 BrowseChangePage(cpId, currentPage, maxPage, 1);
             } else {
                 Tools.log?.PrintCP(cpId, name, "Last page currently active. Can't go forward a page");
+                service.browse.FinishPageLoading( cpId );
             }
         }
 
@@ -1428,6 +1432,7 @@ namespace IxleTor {
 
             } else {
                 Tools.log?.PrintCP(cpId, name, "First page currently active. Can't go back a page");
+                service.browse.FinishPageLoading( cpId );
             }
         }
 
