@@ -56,6 +56,40 @@ namespace IxleTor.Tests
         }
 
         [Fact]
+        public void DiscoveryDiscardsOtherTrafficAndReadsTheReplyAfterIt()
+        {
+            var discovery = new GatewayDiscovery();
+            System.Environment.SetEnvironmentVariable("CRESTRON_MULTICAST_TARGET", "127.0.0.2"); // no gateway answers there
+            try
+            {
+                var result = System.Threading.Tasks.Task.Run(() => discovery.Begin("", "", GATEWAY_TYPE.ANY));
+                using (var sender = new System.Net.Sockets.UdpClient())
+                {
+                    var receiver = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 54542);
+                    byte[] other = System.Text.Encoding.ASCII.GetBytes("other mDNS traffic");
+                    for (int i = 0; i < 10; i++)
+                    {
+                        sender.Send(other, other.Length, receiver);
+                        System.Threading.Thread.Sleep(50);
+                    }
+                    byte[] reply = System.Text.Encoding.ASCII.GetBytes(@"{""service"":""zaltalio-ds"",""address"":""127.0.0.1"",""port"":8123}");
+                    sender.Send(reply, reply.Length, receiver);
+                }
+                bool replied = result.Wait(5000);
+                discovery.Stop();
+
+                Assert.True(replied);
+                Assert.Equal(DISCOVERY_RESULT_CODES.DISCOVERY_SUCCESS, result.Result);
+                Assert.Equal(8123, discovery.GatewayPort);
+                Assert.True(discovery.OnDevice);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("CRESTRON_MULTICAST_TARGET", "127.0.0.1");
+            }
+        }
+
+        [Fact]
         public void D6MacroReachesTheRoomsPlayerAndBadMacrosSendNothing()
         {
             var received = new List<string>();

@@ -45,5 +45,36 @@ namespace IxleTor.Tests
             Assert.Equal(1, topology.GetRoomListItemNumberOfListeners(0));
             Assert.True(topology.IsRoomKustomZone("Zone A"));
         }
+
+        [Fact]
+        public void SourcesHaveChangedOnlyWhenTheVisibleSourcesDiffer()
+        {
+            var sources = new Sources();
+            string state = @"{{""room"":""Office"",""data"":{{""visible_sources"":[{0}],""current_source"":{{""system_name"":""{1}""}}}}}}";
+            sources.StoreState(JObject.Parse(string.Format(state, @"{""system_name"":""Radio""}", "Radio")));
+            Assert.True(sources.HaveAvailableSourcesChanged("Office"));
+            sources.StoreState(JObject.Parse(string.Format(state, @"{""system_name"":""Radio""},{""system_name"":""Playlist""}", "Radio")));
+            Assert.True(sources.HaveAvailableSourcesChanged("Office"));
+            sources.StoreState(JObject.Parse(string.Format(state, @"{""system_name"":""Radio""},{""system_name"":""Playlist""}", "Playlist")));
+            Assert.False(sources.HaveAvailableSourcesChanged("Office"));
+        }
+
+        [Theory]
+        [InlineData(GATEWAY_TYPE.ON_DEVICE, "zaltalio-ds.local")]
+        [InlineData(GATEWAY_TYPE.KAZOO_SERVER, "zaltalio.local")]
+        [InlineData(GATEWAY_TYPE.ANY, "gateway-peldevio.local")]
+        public void DiscoveryQueryAsksForThePointerOfTheTypesName(GATEWAY_TYPE type, string name)
+        {
+            byte[] query = new GatewayDiscovery().GetMulticastQuery(type);
+            var labels = new System.Collections.Generic.List<string>();
+            int at = 12;
+            while (query[at] != 0)
+            {
+                labels.Add(System.Text.Encoding.ASCII.GetString(query, at + 1, query[at]));
+                at += query[at] + 1;
+            }
+            Assert.Equal(name, string.Join(".", labels));
+            Assert.Equal(new byte[] { 0x00, 0x0c, 0x80, 0x01 }, System.Linq.Enumerable.Skip(query, at + 1));
+        }
     }
 }

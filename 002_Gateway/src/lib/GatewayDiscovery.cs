@@ -289,6 +289,7 @@ namespace Crestron.ZaltaLio
                 return;
             }
             log?.Print("Incorrect discovery response, discarding");
+            udpServer.ReceiveDataAsync(DiscoveryRecieveCallback);
         }
 
         public void Stop()
@@ -324,7 +325,7 @@ namespace Crestron.ZaltaLio
             byte[] QNAME;
             if (gatewayType == GATEWAY_TYPE.ON_DEVICE)
             {
-                QNAME = Combine(new Byte[] { 0x0f },
+                QNAME = Combine(new Byte[] { 0x0b },
                                 Encoding.ASCII.GetBytes("zaltalio-ds"),
                                 new Byte[] { 0x05 },
                                 Encoding.ASCII.GetBytes("local"),
@@ -332,7 +333,7 @@ namespace Crestron.ZaltaLio
             }
             else if (gatewayType == GATEWAY_TYPE.KAZOO_SERVER)
             {
-                QNAME = Combine(new Byte[] { 0x0c },
+                QNAME = Combine(new Byte[] { 0x08 },
                                 Encoding.ASCII.GetBytes("zaltalio"),
                                 new Byte[] { 0x05 },
                                 Encoding.ASCII.GetBytes("local"),
@@ -345,14 +346,14 @@ namespace Crestron.ZaltaLio
                     throw new System.Exception("Unknown gateway type");
                 }
 
-                QNAME = Combine(new Byte[] { 0x0c },
+                QNAME = Combine(new Byte[] { 0x10 },
                                 Encoding.ASCII.GetBytes("gateway-peldevio"),
                                 new Byte[] { 0x05 },
                                 Encoding.ASCII.GetBytes("local"),
                                 new Byte[] { 0x00 });
             }
 
-            byte[] QTYPE = { 0x00, 0x00};
+            byte[] QTYPE = { 0x00, 0x0c};
 
             byte[] QCLASS = { 0x80, 0x01 };
 

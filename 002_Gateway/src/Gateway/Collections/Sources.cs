@@ -46,7 +46,7 @@ namespace Crestron.ZaltaLio
 
         public bool HaveAvailableSourcesChanged(string roomName)
         {
-            return states[roomName] == prevStates[roomName];
+            return !JToken.DeepEquals(states[roomName]["data"]?["visible_sources"], prevStates[roomName]["data"]?["visible_sources"]);
         }
 
         //Public Methods
