@@ -112,6 +112,7 @@ namespace Crestron.PelsaLix
                 return;
             }
             log?.Print($"Socket status of LPEC connection to <{this.targetName}> changed: {tcpClient.ClientStatus}");
+            this.reconnectAttempt = 0;
 
             // after initial connection and negotiation we reduce our intial send/recieve timeout
             this.client.SocketSendOrReceiveTimeOutInMs = 5000;
@@ -127,12 +128,12 @@ namespace Crestron.PelsaLix
                     {
                         log?.Print($"Received alive response to LPEC connection: {recievedString}");
                         this.client.SendData(this.CRCR, 2);
-                        return;
+                        continue;
                     }
                     else
                     {
                         log?.Print($"Received something other than an alive message: {recievedString}");
-                        return;
+                        continue;
                     }
                 }
             }

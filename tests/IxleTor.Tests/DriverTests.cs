@@ -117,6 +117,32 @@ namespace IxleTor.Tests
         }
 
         [Fact]
+        public void LpecClientKeepsReadingAfterTheGreetingAndSeesThePlayerClose()
+        {
+            var player = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse("127.0.0.3"), 23);
+            player.Start();
+            try
+            {
+                var client = new Crestron.PelsaLix.LpecClient("Test", "127.0.0.3");
+                client.Connect();
+                using (System.Net.Sockets.TcpClient connection = player.AcceptTcpClient())
+                {
+                    System.Net.Sockets.NetworkStream stream = connection.GetStream();
+                    byte[] alive = System.Text.Encoding.ASCII.GetBytes("ALIVE Ds\r\n");
+                    stream.Write(alive, 0, alive.Length);
+                    Assert.Equal(2, stream.Read(new byte[2], 0, 2));
+                    byte[] notice = System.Text.Encoding.ASCII.GetBytes("EVENT Ds/Volume 1 Volume \"30\"\r\n");
+                    stream.Write(notice, 0, notice.Length);
+                }
+                system.Until(() => !client.Connected(), 5, "the player's close seen");
+            }
+            finally
+            {
+                player.Stop();
+            }
+        }
+
+        [Fact]
         public void D3DisableDestroysEverySessionAndEnableOrRefreshConnectsAgain()
         {
             var destroyed = new List<string>();
