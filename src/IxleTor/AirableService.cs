@@ -16,7 +16,7 @@ namespace IxleTor
 
         public void ActionsPlayNow(string cpId)
         {
-            string tag = "crestron";
+            string tag = Tools.MainTag;
             string id = Tools.session.GetId(tag);
             gwClient.RoomSelect(tag, id, CPHub.GetSelectedRoom(cpId), CPHub.AirableActions.GetItemId(cpId), "now");
         }
@@ -39,14 +39,14 @@ namespace IxleTor
                     break;
             }
 
-            gwClient.MediaFavourite("crestron", Tools.MainId, id, isFav);
+            gwClient.MediaFavourite(Tools.MainTag, Tools.MainId, id, isFav);
         }
 
         public void ActionsSetToPin(string cpId, int pinIndex)
         {
             string id = CPHub.AirableActions.GetItemId(cpId);
             string roomId = CPHub.GetSelectedRoom(cpId);
-            gwClient.SetPin("crestron", Tools.MainId, roomId, pinIndex + 1, id);
+            gwClient.SetPin(Tools.MainTag, Tools.MainId, roomId, pinIndex + 1, id);
         }
 
         private void LoadContainers(string cpId)

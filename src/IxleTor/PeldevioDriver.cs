@@ -573,7 +573,7 @@ namespace IxleTor
             }
 
             string pinId = pins.GetId(room, pinIndex);
-            gwClient.RoomSelect("crestron", Tools.MainId, room, pinId, "now");
+            gwClient.RoomSelect(Tools.MainTag, Tools.MainId, room, pinId, "now");
 
             Task.Delay(TimeSpan.FromSeconds(3)).ContinueWith(_ => {
                 CheckIfLoaded(cpId);
@@ -594,19 +594,19 @@ namespace IxleTor
             if (CPHub.IsPinLoading(cpId) && !CPHub.IsMetadataLoaded(cpId))
             {
                 Tools.log?.PrintCP(cpId, "Timed out waiting for metadata response, requesting");
-                gwClient.GetMetadataStatus("crestron", Tools.MainId, room, 1);
+                gwClient.GetMetadataStatus(Tools.MainTag, Tools.MainId, room, 1);
             }
 
             if (CPHub.IsPinLoading(cpId) && !CPHub.IsSourcesLoaded(cpId))
             {
                 Tools.log?.PrintCP(cpId, "Timed out waiting for sources response, requesting");
-                gwClient.GetSourcesStatus("crestron", Tools.MainId, room, 1);
+                gwClient.GetSourcesStatus(Tools.MainTag, Tools.MainId, room, 1);
             }
 
             if (CPHub.IsPinLoading(cpId) && !CPHub.IsTransportLoaded(cpId))
             {
                 Tools.log?.PrintCP(cpId, "Timed out waiting for transport response, requesting");
-                gwClient.GetTransportStatus("crestron", Tools.MainId, room, 1);
+                gwClient.GetTransportStatus(Tools.MainTag, Tools.MainId, room, 1);
             }
 
             pinLoadingCount = 0;
@@ -707,14 +707,14 @@ namespace IxleTor
         {
             string room = topology.GetRoomListItemName(roomIndex - 1);
             bool standby = product.GetStandbyState(room);
-            gwClient.SetStandby("crestron", Tools.MainId, room, !standby);
+            gwClient.SetStandby(Tools.MainTag, Tools.MainId, room, !standby);
         }
 
         public void StandbyToggle(string cpId)
         {
             string room = CPHub.GetSelectedListeningRoom(cpId).Length > 0 ? CPHub.GetSelectedListeningRoom(cpId) : CPHub.GetSelectedRoom(cpId);
             bool standby = product.GetStandbyState(room);
-            gwClient.SetStandby("crestron", Tools.MainId, room, !standby);
+            gwClient.SetStandby(Tools.MainTag, Tools.MainId, room, !standby);
         }
 
 
@@ -967,7 +967,7 @@ namespace IxleTor
 
             string room = CPHub.GetSelectedRoom(cpId);
             float seconds = position / 255f * seek.GetDuration(room);
-            gwClient.SetPosition("crestron", Tools.MainId, room, (int)seconds);
+            gwClient.SetPosition(Tools.MainTag, Tools.MainId, room, (int)seconds);
         }
 
 
@@ -1156,7 +1156,7 @@ namespace IxleTor
 
             string room = CPHub.GetSelectedRoom(cpId);
             bool shuffle = transport.GetShuffleState(room);
-            gwClient.SetShuffle("crestron", Tools.MainId, room, !shuffle);
+            gwClient.SetShuffle(Tools.MainTag, Tools.MainId, room, !shuffle);
         }
 
         public void RepeatToggle(string cpId)
@@ -1168,7 +1168,7 @@ namespace IxleTor
 
             string room = CPHub.GetSelectedRoom(cpId);
             bool repeat = transport.GetRepeatState(room);
-            gwClient.SetRepeat("crestron", Tools.MainId, room, !repeat);
+            gwClient.SetRepeat(Tools.MainTag, Tools.MainId, room, !repeat);
         }
 
 
@@ -1321,11 +1321,11 @@ namespace IxleTor
             string room = CPHub.GetSelectedRoom(cpId);
             string systemName = sources.GetSystemName(room, sourceIndex);
 
-            gwClient.SetSourceBySystemName("crestron", Tools.MainId, room, systemName);
+            gwClient.SetSourceBySystemName(Tools.MainTag, Tools.MainId, room, systemName);
 
             if (product.GetStandbyState(room))
             {
-                gwClient.GetProductStatus("crestron", Tools.MainId, room, 1);
+                gwClient.GetProductStatus(Tools.MainTag, Tools.MainId, room, 1);
             }
         }
 
@@ -1633,7 +1633,7 @@ namespace IxleTor
         {
             topology = new Topology();
             Tools.log?.Print("Subscribing to topology...");
-            gwClient.GetTopologyStatus("crestron", Tools.MainId, 1);
+            gwClient.GetTopologyStatus(Tools.MainTag, Tools.MainId, 1);
         }
 
         public void SelectRoom(string cpId, int roomIndex, bool roomChanged = true)
@@ -1852,16 +1852,16 @@ namespace IxleTor
 
             if (volume.GetMuteState(room))
             {
-                gwClient.SetMute("crestron", Tools.MainId, room, false);
+                gwClient.SetMute(Tools.MainTag, Tools.MainId, room, false);
             }
 
-            gwClient.Play("crestron", Tools.MainId, room);
+            gwClient.Play(Tools.MainTag, Tools.MainId, room);
         }
 
         public void Pause(string cpId)
         {
             string room = CPHub.GetSelectedRoom(cpId);
-            gwClient.Pause("crestron", Tools.MainId, room);
+            gwClient.Pause(Tools.MainTag, Tools.MainId, room);
         }
 
         public void PlayPauseToggle(string cpId)
@@ -1870,23 +1870,23 @@ namespace IxleTor
 
             if (transport.GetTransportState(room) == "play")
             {
-                gwClient.Pause("crestron", Tools.MainId, room);
+                gwClient.Pause(Tools.MainTag, Tools.MainId, room);
                 return;
             }
 
             if (volume.GetMuteState(room))
             {
-                gwClient.SetMute("crestron", Tools.MainId, room, false);
+                gwClient.SetMute(Tools.MainTag, Tools.MainId, room, false);
             }
 
-            gwClient.Play("crestron", Tools.MainId, room);
+            gwClient.Play(Tools.MainTag, Tools.MainId, room);
         }
 
         public void SkipNext(string cpId)
         {
             if (skippableTypes.Contains(CPHub.GetSelectedSourceType(cpId)))
             {
-                gwClient.SkipNext("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId));
+                gwClient.SkipNext(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId));
             }
             else
             {
@@ -1898,7 +1898,7 @@ namespace IxleTor
         {
             if (skippableTypes.Contains(CPHub.GetSelectedSourceType(cpId)))
             {
-                gwClient.SkipPrev("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId));
+                gwClient.SkipPrev(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId));
             }
             else
             {
@@ -1974,11 +1974,11 @@ namespace IxleTor
         {
             string room = CPHub.GetSelectedListeningRoom(cpId).Length > 0 ? CPHub.GetSelectedListeningRoom(cpId) : CPHub.GetSelectedRoom(cpId);
 
-            gwClient.SetVolume("crestron", Tools.MainId, room, vol);
+            gwClient.SetVolume(Tools.MainTag, Tools.MainId, room, vol);
 
             if (volume.GetMuteState(room))
             {
-                gwClient.SetMute("crestron", Tools.MainId, room, false);
+                gwClient.SetMute(Tools.MainTag, Tools.MainId, room, false);
             }
         }
 
@@ -1989,11 +1989,11 @@ namespace IxleTor
 
             string room = CPHub.GetSelectedListeningRoom(cpId).Length > 0 ? CPHub.GetSelectedListeningRoom(cpId) : CPHub.GetSelectedRoom(cpId);
 
-            gwClient.VolumeDec("crestron", Tools.MainId, room);
+            gwClient.VolumeDec(Tools.MainTag, Tools.MainId, room);
 
             if (volume.GetMuteState(room))
             {
-                gwClient.SetMute("crestron", Tools.MainId, room, false);
+                gwClient.SetMute(Tools.MainTag, Tools.MainId, room, false);
             }
 
             Task.Run(() => VolumeRampDown(cpId, ct));
@@ -2007,7 +2007,7 @@ namespace IxleTor
 
             while (!ct.IsCancellationRequested)
             {
-                gwClient.VolumeDec("crestron", Tools.MainId, room);
+                gwClient.VolumeDec(Tools.MainTag, Tools.MainId, room);
                 Thread.Sleep(250);
             }
         }
@@ -2019,11 +2019,11 @@ namespace IxleTor
 
             string room = CPHub.GetSelectedListeningRoom(cpId).Length > 0 ? CPHub.GetSelectedListeningRoom(cpId) : CPHub.GetSelectedRoom(cpId);
 
-            gwClient.VolumeInc("crestron", Tools.MainId, room);
+            gwClient.VolumeInc(Tools.MainTag, Tools.MainId, room);
 
             if (volume.GetMuteState(room))
             {
-                gwClient.SetMute("crestron", Tools.MainId, room, false);
+                gwClient.SetMute(Tools.MainTag, Tools.MainId, room, false);
             }
 
             Task.Run(() => VolumeRampUp(cpId, ct));
@@ -2037,7 +2037,7 @@ namespace IxleTor
 
             while (!ct.IsCancellationRequested)
             {
-                gwClient.VolumeInc("crestron", Tools.MainId, room);
+                gwClient.VolumeInc(Tools.MainTag, Tools.MainId, room);
                 Thread.Sleep(250);
             }
         }
@@ -2052,7 +2052,7 @@ namespace IxleTor
         {
             string room = CPHub.GetSelectedListeningRoom(cpId).Length > 0 ? CPHub.GetSelectedListeningRoom(cpId) : CPHub.GetSelectedRoom(cpId);
             bool mute = volume.GetMuteState(room);
-            gwClient.SetMute("crestron", Tools.MainId, room, !mute);
+            gwClient.SetMute(Tools.MainTag, Tools.MainId, room, !mute);
         }
 
 
@@ -2324,7 +2324,7 @@ namespace IxleTor
         /// <param name="requestPath">Endpoint of the request/response</param>
         private void GatewayReceiveCallback(JObject incoming, String tag, String requestPath)
         {
-            if(tag == "crestron") MainReceived(incoming, requestPath);
+            if(tag == Tools.MainTag) MainReceived(incoming, requestPath);
             else if(tag.StartsWith("airable")) airableService.Received(incoming, requestPath, tag);
             else if(tag.StartsWith("tidal")) tidalService.Received(incoming, requestPath, tag);
             else if(tag.StartsWith("qobuz")) qobuzService.Received(incoming, requestPath, tag);
@@ -2417,7 +2417,7 @@ namespace IxleTor
 
             if(comparison > 0){
                 Tools.log?.Print("Warning: Version of gateway exceeds the minimum target version of this program. Consider checking compatibility");
-                gwClient.SessionCreate("crestron");
+                gwClient.SessionCreate(Tools.MainTag);
             }
             else if(comparison < 0){
                 Tools.log?.Print("Error: version of gateway is outdated. Please update gateway.");
@@ -2425,7 +2425,7 @@ namespace IxleTor
             }
             else{
                 Tools.log?.Print("Matches target gateway version. Creating session...");
-                gwClient.SessionCreate("crestron");
+                gwClient.SessionCreate(Tools.MainTag);
             }
         }
 
@@ -2441,7 +2441,7 @@ namespace IxleTor
         /// <param name="tag">Tag of message - indicates which service made the request</param>
         private void SessionCreateReceived(String tag)
         {
-            if(tag == "crestron"){
+            if(tag == Tools.MainTag){
                 SubscribeTopologyStatus();
             }
             else Tools.log?.Print("Unknown session creation received: "+tag);
@@ -2476,7 +2476,7 @@ namespace IxleTor
                 CPHub.SetHeaderStatus("Loading...");
 
                 startupTimeout = new Timeout(20, DRIVER_ERROR_CODES.STARTUP_FAILED_ERROR, ErrorOccurred);
-                gwClient.GetApiVersion("crestron");
+                gwClient.GetApiVersion(Tools.MainTag);
             }
             else
             {

@@ -358,7 +358,7 @@ namespace IxleTor
                 string id = CPHub.PlaylistPage.GetItemId(cpId, globalIndex);
 
                 // Send Room.Selecte command to Gateway
-                gwClient.RoomSelect("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), id, "now");
+                gwClient.RoomSelect(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), id, "now");
             }
 
             // Called when Playlist favourite button is released
@@ -375,7 +375,7 @@ namespace IxleTor
                 CPHub.PlaylistPage.SetItemFavouriteStatus(cpId, globalIndex, on);
 
                 // Send Media.Favourite command
-                gwClient.MediaFavourite("crestron", Tools.MainId, id, on);
+                gwClient.MediaFavourite(Tools.MainTag, Tools.MainId, id, on);
             }
 
             // Called when Delete All button is pressed
@@ -388,7 +388,7 @@ namespace IxleTor
                 CPHub.PlaylistPage.SetDeletingAllFlag(cpId, true);
 
                 // Send Playlist.Clear command to Gateway
-                gwClient.PlaylistClear("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId));
+                gwClient.PlaylistClear(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId));
             }
 
             //Toggle whether edit mode is active or not
@@ -430,7 +430,7 @@ namespace IxleTor
                 string id = CPHub.PlaylistPage.GetActiveEditItemId(cpId);
 
                 // Send command to remove item
-                gwClient.PlaylistRemove("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), id);
+                gwClient.PlaylistRemove(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), id);
 
                 // Deselect item
                 CPHub.PlaylistPage.EditDeselect(cpId);
@@ -471,7 +471,7 @@ namespace IxleTor
                 }
 
                 // Send command to move item to top
-                gwClient.PlaylistMoveToTop("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), id);
+                gwClient.PlaylistMoveToTop(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), id);
             }
 
             // Called when playlist edit move up button is pressed
@@ -505,7 +505,7 @@ namespace IxleTor
                 }
 
                 // Send command to move item up
-                gwClient.PlaylistMoveUp("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), id);
+                gwClient.PlaylistMoveUp(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), id);
             }
 
             // Called when playlist edit move down button is pressed
@@ -542,7 +542,7 @@ namespace IxleTor
                 }
 
                 // Send command to move item down
-                gwClient.PlaylistMoveDown("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), id);
+                gwClient.PlaylistMoveDown(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), id);
             }
 
             // Called when playlist edit move to end button is pressed
@@ -581,7 +581,7 @@ namespace IxleTor
                 }
 
                 // Send command to move item to end
-                gwClient.PlaylistMoveToEnd("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), id);
+                gwClient.PlaylistMoveToEnd(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), id);
             }
 
             public bool IsEditable(string cpId, string request)

@@ -10,7 +10,7 @@ namespace IxleTor
     {
         private const string name = "Qobuz";
 
-        public QobuzService (GatewayClient gwClient) : base(gwClient, "Qobuz", CPHub.Qobuz) {}
+        public QobuzService (GatewayClient gwClient) : base(gwClient, name, CPHub.Qobuz) {}
 
         public override void BrowseTabsReceived(string cpId, JObject browseObj)
         {

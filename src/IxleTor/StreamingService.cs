@@ -301,8 +301,8 @@ namespace IxleTor {
         // Tasks:
         //   1. Called when the custom actions button is clicked on the Control Hub
         public void ActionsClearAndPlay(string cpId) {
-            gwClient.PlaylistClear("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId));
-            gwClient.RoomSelect("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), service.actions.GetItemId( cpId ), "now");
+            gwClient.PlaylistClear(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId));
+            gwClient.RoomSelect(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), service.actions.GetItemId( cpId ), "now");
             CPHub.SetMetadataLine1(cpId, "Loading...");
             CPHub.SetMetadataLine2(cpId, "");
             CPHub.SetMetadataLine3(cpId, "");
@@ -334,7 +334,7 @@ namespace IxleTor {
         // Tasks:
         //   1. Triggers the action button of the custom action page to run the play now action
         public void ActionsPlay(string cpId, string queue) {
-            gwClient.RoomSelect("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), service.actions.GetItemId( cpId ), queue); 
+            gwClient.RoomSelect(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), service.actions.GetItemId( cpId ), queue); 
 
             //if the action is Play Now set the metadata to a loading state otherwise don't set the
             //metadata as playlist actions don't update the metadata fields
@@ -385,7 +385,7 @@ namespace IxleTor {
 
             }
 
-            gwClient.MediaFavourite("crestron", Tools.MainId, mediaId, toggledStatus);
+            gwClient.MediaFavourite(Tools.MainTag, Tools.MainId, mediaId, toggledStatus);
         }
 
         // Called from click handler
@@ -395,7 +395,7 @@ namespace IxleTor {
             string serviceId = service.actions.GetItemId(cpId);
             string roomName = CPHub.GetSelectedRoom(cpId);
 
-            gwClient.SetPin("crestron", Tools.MainId, roomName, pinIndex + 1, serviceId);
+            gwClient.SetPin(Tools.MainTag, Tools.MainId, roomName, pinIndex + 1, serviceId);
         }
 
         // Called from list function
@@ -503,7 +503,7 @@ namespace IxleTor {
         public void BrowseListItemSelect(string cpId, int itemIndex) {
             string itemId = service.browse.GetListItemId(cpId, itemIndex);
 
-            string sessionName = "crestron";
+            string sessionName = Tools.MainTag;
             string controlPointId = Tools.session.GetId(sessionName);
             string selectedRoom = CPHub.GetSelectedRoom(cpId);
 
@@ -690,8 +690,8 @@ namespace IxleTor {
         // Tasks:
         //   1. Clears the playlist and plays the active collection now
         public void CollectionActiveClearAndPlay(string cpId) {
-            gwClient.PlaylistClear("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId));
-            gwClient.RoomSelect("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), service.collection.GetActiveId( cpId ), "now");
+            gwClient.PlaylistClear(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId));
+            gwClient.RoomSelect(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), service.collection.GetActiveId( cpId ), "now");
             CPHub.SetMetadataLine1(cpId, "Loading...");
             CPHub.SetMetadataLine2(cpId, "");
             CPHub.SetMetadataLine3(cpId, "");
@@ -702,7 +702,7 @@ namespace IxleTor {
         // Tasks:
         //   1. Adds the active collection to the end of the playlist
         public void CollectionActivePlayLater(string cpId) {
-            gwClient.RoomSelect("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), service.collection.GetActiveId( cpId), "last");
+            gwClient.RoomSelect(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), service.collection.GetActiveId( cpId), "last");
         }
 
         // Called from click handler
@@ -838,7 +838,7 @@ namespace IxleTor {
                 gwClient.MediaBrowse(sessionName, controlPointId, containerId, 0, service.MaxCollectionPageSize( cpId ));
             } else {
                 //default to playing the item now
-                string sessionName = "crestron";
+                string sessionName = Tools.MainTag;
                 string controlPointId = Tools.session.GetId(sessionName);
 
                 gwClient.RoomSelect(sessionName, controlPointId, CPHub.GetSelectedRoom(cpId), service.collection.GetListItemId(cpId, collectionIndex), "now");
@@ -1231,7 +1231,7 @@ namespace IxleTor {
         public void SearchListItemSelect(string cpId, int itemIndex) {
             string itemId = service.search.GetListItemId(cpId, itemIndex);
 
-            string sessionName = "crestron";
+            string sessionName = Tools.MainTag;
             string controlPointId = Tools.session.GetId(sessionName);
             string selectedRoom = CPHub.GetSelectedRoom(cpId);
 
@@ -1375,8 +1375,8 @@ namespace IxleTor {
         // Tasks:
         //   1. Clears the playlist and plays the active browse container now
         public void BrowseActiveClearAndPlay(string cpId) {
-            gwClient.PlaylistClear("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId));
-            gwClient.RoomSelect("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), service.browse.GetActiveContainerId( cpId ), "now");
+            gwClient.PlaylistClear(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId));
+            gwClient.RoomSelect(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), service.browse.GetActiveContainerId( cpId ), "now");
             CPHub.SetMetadataLine1(cpId, "Loading...");
             CPHub.SetMetadataLine2(cpId, "");
             CPHub.SetMetadataLine3(cpId, "");
@@ -1387,7 +1387,7 @@ namespace IxleTor {
         // Tasks:
         //   1. Adds the active browse container to the end of the playlist
         public void BrowseActivePlayLater(string cpId) {
-            gwClient.RoomSelect("crestron", Tools.MainId, CPHub.GetSelectedRoom(cpId), service.browse.GetActiveContainerId( cpId), "last");
+            gwClient.RoomSelect(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), service.browse.GetActiveContainerId( cpId), "last");
         }
 
         // Called from click handler

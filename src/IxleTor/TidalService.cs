@@ -7,7 +7,7 @@ namespace IxleTor
 {
     public class TidalService : StreamingService
     {
-        public TidalService(GatewayClient gwClient) : base(gwClient, "Tidal", CPHub.Tidal) { }
+        public TidalService(GatewayClient gwClient) : base(gwClient, name, CPHub.Tidal) { }
 
         public override void BrowseTabsReceived(string cpId, JObject browseObj)
         {

@@ -83,7 +83,7 @@ namespace Crestron.PelsaLix
             if (tcpClient.ClientStatus != SocketStatus.SOCKET_STATUS_CONNECTED && !this.disconnectInitiated)
             { // unexpected disconnect so we immediately reconnect
 
-                if (this.reconnectAttempt < 5)
+                if (this.reconnectAttempt < maxReconnectAttempts)
                 {
                     reconnectAttempt++;
                     log?.Print($"Warning: Unexpected disconnect of LPEC connection to <{this.targetName}>. Attempting to reconnect...");

@@ -153,7 +153,7 @@ namespace Crestron.ZaltaLio
 
                 int awaitTime = counter * 10;
 
-                log?.Print("Sending discovery multicast messages (on-device gateway service only), next multicast message in " + (counter * 10).ToString() + " seconds");
+                log?.Print("Sending discovery multicast messages (on-device gateway service only), next multicast message in " + awaitTime.ToString() + " seconds");
 
                 udpServer.SendData(bytes, bytes.Length, multicastEndpoint);
                 AwaitDiscoveryResponse(awaitTime);
@@ -228,7 +228,7 @@ namespace Crestron.ZaltaLio
 
                 int awaitTime = counter * 10;
 
-                log?.Print("Sending discovery multicast messages (on-device gateway service only), next multicast message in " + (counter * 10).ToString() + " seconds");
+                log?.Print("Sending discovery multicast messages (on-device gateway service only), next multicast message in " + awaitTime.ToString() + " seconds");
 
                 udpServer.SendData(bytes, bytes.Length, multicastEndpoint);
                 AwaitDiscoveryResponse(awaitTime);
