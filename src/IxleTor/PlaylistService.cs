@@ -311,8 +311,8 @@ namespace IxleTor
                 CPHub.PlaylistPage.EditDeselect(cpId);
 
                 // Clear playlist list
-                var modules = CPHub.PlaylistModules.GetValue<PlaylistModule>(cpId);
-                modules.List = new PlaylistList()
+                var module = CPHub.PlaylistModules.GetValue<PlaylistModule>(cpId);
+                module.List = new PlaylistList()
                 {
                     CurrentPage = 0,
                     Children = new Dictionary<int, PlaylistListChild>()

@@ -194,15 +194,15 @@ namespace IxleTor
             Tools.log?.PrintCP(cpId, name, string.Format("Received data for {0} containers", count));
 
             // Get number of non-artist elements
-            int artistCount = 0;
+            int nonArtistCount = 0;
             for (var i = 0; i < count; i++)
             {
                 if ((string)containers[i]["name"] != "Artist")
                 {
-                    artistCount++;
+                    nonArtistCount++;
                 }
             }
-            CPHub.Qobuz.browse.ContainersInitialize(cpId, artistCount);
+            CPHub.Qobuz.browse.ContainersInitialize(cpId, nonArtistCount);
             
             // Iterate through received data and set
             int toIndex = 0;

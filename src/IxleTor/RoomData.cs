@@ -49,7 +49,7 @@ namespace IxleTor
             currentState = newState;
             if (currentState)
             {
-                if (isListener && listenerServices.Contains(service))
+                if (isListener && nonListenerServices.Contains(service))
                 {
                     Tools.log?.Print($"ERROR: {service} subscribed for listening room {name}");
                     return;
@@ -195,7 +195,7 @@ namespace IxleTor
 
         private readonly Action CheckIfTopologyIsReady;
         private bool isListener = true;
-        private readonly List<string> listenerServices = new List<string>
+        private readonly List<string> nonListenerServices = new List<string>
         {
             // Only includes non-listener endpoints
             transportEP, metadataEP, queueEP, sourcesEP, pinsEP, servicesEP, seekEP
@@ -234,20 +234,20 @@ namespace IxleTor
                 if (NonListeningRoomReady())
                 {
                     Tools.log?.Print($"Room <{this.name}> is a listener and subscribed to non-listener updates. Unsubscribing...");
-                    ListenerEndpointsSubscribe(false);
+                    NonListenerEndpointsSubscribe(false);
                 }
                 else Tools.log?.Print($"Room <{this.name}> a listener and not subscribed to updates.");
             }
             else
             {
                 Tools.log?.Print($"Room <{this.name}> subscribing to non-listener updates");
-                ListenerEndpointsSubscribe(true);
+                NonListenerEndpointsSubscribe(true);
             }
 
             return true;
         }
 
-        public void ListenerEndpointsSubscribe(bool subscribe)
+        public void NonListenerEndpointsSubscribe(bool subscribe)
         {
             // Subscribe only to non-listener gwClient endpoints
             TransportSubscribe(subscribe);

@@ -392,10 +392,10 @@ namespace IxleTor {
         // Tasks:
         //   1. Calls the driver command to call the function on the driver to send the message to the device
         public void ActionsSetToPin(string cpId, int pinIndex) {
-            string serviceId = service.actions.GetItemId(cpId);
+            string mediaId = service.actions.GetItemId(cpId);
             string roomName = CPHub.GetSelectedRoom(cpId);
 
-            gwClient.SetPin(Tools.MainTag, Tools.MainId, roomName, pinIndex + 1, serviceId);
+            gwClient.SetPin(Tools.MainTag, Tools.MainId, roomName, pinIndex + 1, mediaId);
         }
 
         // Called from list function
@@ -504,10 +504,10 @@ namespace IxleTor {
             string itemId = service.browse.GetListItemId(cpId, itemIndex);
 
             string sessionName = Tools.MainTag;
-            string controlPointId = Tools.session.GetId(sessionName);
+            string sessionId = Tools.session.GetId(sessionName);
             string selectedRoom = CPHub.GetSelectedRoom(cpId);
 
-            gwClient.RoomSelect(sessionName, controlPointId, selectedRoom, itemId, "now");
+            gwClient.RoomSelect(sessionName, sessionId, selectedRoom, itemId, "now");
         }
 
         // Called from click handler
@@ -519,14 +519,14 @@ namespace IxleTor {
             Tools.log?.PrintCP( cpId, name, "Browsing for collection..." );
             Collection(cpId, STREAMING_SERVICE_PAGES.BROWSE);   //flip to the collection page
 
-            string serviceId = service.browse.GetListItemId(cpId, collectionIndex);
+            string collectionId = service.browse.GetListItemId(cpId, collectionIndex);
 
-            if (service.collection.IsActive(cpId) && service.collection.GetActiveId(cpId) == serviceId) {
+            if (service.collection.IsActive(cpId) && service.collection.GetActiveId(cpId) == collectionId) {
                 //suppress request if its a repeat
                 return;
 
             } else {
-                service.collection.Initialize(cpId, serviceId, 
+                service.collection.Initialize(cpId, collectionId, 
                                               service.browse.GetListItemLine1( cpId, collectionIndex ),
                                               service.browse.GetListItemLine2(cpId, collectionIndex),
                                               service.browse.GetListItemArtworkUri(cpId, collectionIndex),
@@ -535,10 +535,10 @@ namespace IxleTor {
             }
 
             string sessionName = service.GetCollectionTag( cpId );
-            string controlPointId = Tools.session.GetId(sessionName);
+            string sessionId = Tools.session.GetId(sessionName);
 
             service.collection.StartPageLoading( cpId);
-            gwClient.MediaBrowse(sessionName, controlPointId, serviceId, 0, service.MaxBrowsePageSize( cpId ));
+            gwClient.MediaBrowse(sessionName, sessionId, collectionId, 0, service.MaxBrowsePageSize( cpId ));
         }
 
         // Called from list function
@@ -787,9 +787,9 @@ namespace IxleTor {
             string containerId = service.collection.GetActiveId( cpId);
             int from = currentPage * service.MaxCollectionPageSize( cpId );
             string sessionName = service.GetCollectionTag( cpId );
-            string controlPointId = Tools.session.GetId(sessionName);
+            string sessionId = Tools.session.GetId(sessionName);
 
-            gwClient.MediaBrowse(sessionName, controlPointId, containerId, from, service.MaxCollectionPageSize( cpId ));
+            gwClient.MediaBrowse(sessionName, sessionId, containerId, from, service.MaxCollectionPageSize( cpId ));
         }
 
 
@@ -808,18 +808,18 @@ namespace IxleTor {
                 service.collection.NewList(cpId, collectionContainerId);
 
                 string sessionName = service.GetCollectionTag(cpId);
-                string controlPointId = Tools.session.GetId(sessionName);
+                string sessionId = Tools.session.GetId(sessionName);
 
                 service.collection.StartPageLoading( cpId);
-                gwClient.MediaBrowse(sessionName, controlPointId, collectionContainerId, 0, service.MaxCollectionPageSize( cpId ));
+                gwClient.MediaBrowse(sessionName, sessionId, collectionContainerId, 0, service.MaxCollectionPageSize( cpId ));
             } else if (serviceClass == "md.container.tidal.album" || serviceClass == "md.container.qobuz.album" ) {
                 string collectionContainerId = service.collection.GetListItemId(cpId, collectionIndex);
                 service.collection.NewList(cpId, collectionContainerId);
 
                 string sessionName = service.GetCollectionTag(cpId);
-                string controlPointId = Tools.session.GetId(sessionName);
+                string sessionId = Tools.session.GetId(sessionName);
 
-                gwClient.MediaBrowse(sessionName, controlPointId, collectionContainerId, 0, service.MaxCollectionPageSize( cpId ));
+                gwClient.MediaBrowse(sessionName, sessionId, collectionContainerId, 0, service.MaxCollectionPageSize( cpId ));
             } else if (serviceClass == "md.album.tidal" || serviceClass == "md.album.qobuz") {
                 Tools.log?.PrintCP( cpId, name, "Browsing for collection..." );
                 
@@ -833,15 +833,15 @@ namespace IxleTor {
                                                               service.collection.GetListItemFavouriteStatus( cpId, collectionIndex));
 
                 string sessionName = service.GetCollectionTag( cpId );
-                string controlPointId = Tools.session.GetId(sessionName);
+                string sessionId = Tools.session.GetId(sessionName);
 
-                gwClient.MediaBrowse(sessionName, controlPointId, containerId, 0, service.MaxCollectionPageSize( cpId ));
+                gwClient.MediaBrowse(sessionName, sessionId, containerId, 0, service.MaxCollectionPageSize( cpId ));
             } else {
                 //default to playing the item now
                 string sessionName = Tools.MainTag;
-                string controlPointId = Tools.session.GetId(sessionName);
+                string sessionId = Tools.session.GetId(sessionName);
 
-                gwClient.RoomSelect(sessionName, controlPointId, CPHub.GetSelectedRoom(cpId), service.collection.GetListItemId(cpId, collectionIndex), "now");
+                gwClient.RoomSelect(sessionName, sessionId, CPHub.GetSelectedRoom(cpId), service.collection.GetListItemId(cpId, collectionIndex), "now");
             } 
         }
 
@@ -1117,9 +1117,9 @@ namespace IxleTor {
 
             string serviceId = service.GetServiceId(cpId);
             string sessionName = service.GetSearchTag(cpId);
-            string controlPointId = Tools.session.GetId(sessionName);
+            string sessionId = Tools.session.GetId(sessionName);
 
-            gwClient.MediaMatch( sessionName, controlPointId, serviceId, searchClass, searchArg, 0, service.MaxSearchPageSize( cpId ));
+            gwClient.MediaMatch( sessionName, sessionId, serviceId, searchClass, searchArg, 0, service.MaxSearchPageSize( cpId ));
         }
 
         public void SearchPrevPage(string cpId) {
@@ -1168,12 +1168,12 @@ namespace IxleTor {
             service.search.ListClear(cpId);
 
             string sessionName = service.GetSearchTag( cpId );
-            string controlPointId = Tools.session.GetId(sessionName);
+            string sessionId = Tools.session.GetId(sessionName);
 
             //from is the start point of the result set
             int from = currentPage * service.MaxSearchPageSize( cpId );
 
-            gwClient.MediaMatch( sessionName, controlPointId, service.GetServiceId(cpId), service.search.GetActiveSearchType(cpId), service.search.GetActiveSearch( cpId ), from, service.MaxSearchPageSize( cpId ));
+            gwClient.MediaMatch( sessionName, sessionId, service.GetServiceId(cpId), service.search.GetActiveSearchType(cpId), service.search.GetActiveSearch( cpId ), from, service.MaxSearchPageSize( cpId ));
         }
 
         public bool SearchPagingAvailable( string cpId ) {
@@ -1204,13 +1204,13 @@ namespace IxleTor {
 
             Collection( cpId, STREAMING_SERVICE_PAGES.SEARCH);   //flip to the collection page
 
-            string serviceId = service.search.GetListItemId(cpId, collectionIndex);
+            string collectionId = service.search.GetListItemId(cpId, collectionIndex);
 
-            if (service.collection.IsActive(cpId) && service.collection.GetActiveId(cpId) == serviceId) {
+            if (service.collection.IsActive(cpId) && service.collection.GetActiveId(cpId) == collectionId) {
                 //suppress request if its a repeat
                 return;
             } else {
-                service.collection.Initialize(cpId, serviceId,
+                service.collection.Initialize(cpId, collectionId,
                                            service.search.GetListItemLine1( cpId, collectionIndex),
                                            service.search.GetListItemLine2( cpId, collectionIndex),
                                            service.search.GetListItemArtworkUri(cpId, collectionIndex),
@@ -1219,10 +1219,10 @@ namespace IxleTor {
             }
 
             string sessionName = service.GetCollectionTag( cpId );
-            string controlPointId = Tools.session.GetId(sessionName);
+            string sessionId = Tools.session.GetId(sessionName);
 
             service.collection.StartPageLoading( cpId);
-            gwClient.MediaBrowse(sessionName, controlPointId, serviceId, 0, service.MaxSearchPageSize( cpId ));
+            gwClient.MediaBrowse(sessionName, sessionId, collectionId, 0, service.MaxSearchPageSize( cpId ));
         }
 
         // Called from click handler
@@ -1232,10 +1232,10 @@ namespace IxleTor {
             string itemId = service.search.GetListItemId(cpId, itemIndex);
 
             string sessionName = Tools.MainTag;
-            string controlPointId = Tools.session.GetId(sessionName);
+            string sessionId = Tools.session.GetId(sessionName);
             string selectedRoom = CPHub.GetSelectedRoom(cpId);
 
-            gwClient.RoomSelect(sessionName, controlPointId, selectedRoom, itemId, "now");
+            gwClient.RoomSelect(sessionName, sessionId, selectedRoom, itemId, "now");
         }
 
 
@@ -1243,11 +1243,11 @@ namespace IxleTor {
             Tools.log?.PrintCP(cpId, name, "Loading tabs to control point...");
 
             string sessionName = service.GetTabsTag( cpId );
-            string controlPointId = Tools.session.GetId(sessionName);
+            string sessionId = Tools.session.GetId(sessionName);
 
             LoadPreviousTabs( cpId);
 
-            gwClient.MediaBrowse(sessionName, controlPointId, service.GetServiceId( cpId ), 0, 20); //request a level 20 containers
+            gwClient.MediaBrowse(sessionName, sessionId, service.GetServiceId( cpId ), 0, 20); //request a level 20 containers
         }
 
         //flip to the browse page and, if the tab isn't already active, request the contents of the new tab
@@ -1263,11 +1263,11 @@ namespace IxleTor {
             service.browse.SetActiveTabName( cpId, tabName);
 
             string sessionName = service.GetBrowseTag( cpId );
-            string controlPointId = Tools.session.GetId(sessionName);
+            string sessionId = Tools.session.GetId(sessionName);
 
 
             //requests first 20
-            gwClient.MediaList(sessionName, controlPointId, tabId, tabClass, 0, 20);
+            gwClient.MediaList(sessionName, sessionId, tabId, tabClass, 0, 20);
         }
 
         public void BrowseContainerReturn(string cpId) {
@@ -1364,11 +1364,11 @@ namespace IxleTor {
             service.browse.SetLastBrowseRequestId(cpId, containerId);
 
             string sessionName = service.GetBrowseTag( cpId);
-            string controlPointId = Tools.session.GetId(sessionName);
+            string sessionId = Tools.session.GetId(sessionName);
 
             int from = page * service.MaxBrowsePageSize( cpId);
 
-            gwClient.MediaBrowse(sessionName, controlPointId, containerId, from, service.MaxBrowsePageSize( cpId));
+            gwClient.MediaBrowse(sessionName, sessionId, containerId, from, service.MaxBrowsePageSize( cpId));
         }
 
         // Called from click handler

@@ -362,15 +362,15 @@ namespace Crestron.ZaltaLio
 
         private bool IsDiscoveryResponse(String incomingMsg)
         {
-            string mdns;
+            string service;
             try
             {
                 log?.Print("Attempting to parse: " + incomingMsg);
 
                 JObject parsedJSON = JObject.Parse(incomingMsg);
-                mdns = (string)parsedJSON["service"];
+                service = (string)parsedJSON["service"];
 
-                log?.Print("Service found: " + mdns);
+                log?.Print("Service found: " + service);
             }
             catch
             {
@@ -378,12 +378,12 @@ namespace Crestron.ZaltaLio
             }
 
 
-            if (mdns == "zaltalio")
+            if (service == "zaltalio")
             {
                 onDevice = false;
                 return true;
             }
-            else if (mdns == "zaltalio-ds")
+            else if (service == "zaltalio-ds")
             {
                 onDevice = true;
                 return true;
