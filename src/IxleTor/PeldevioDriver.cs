@@ -897,7 +897,7 @@ namespace IxleTor
                 int durationSeconds = seek.GetDuration(room);
                 int remainingSeconds = durationSeconds - elapsedSeconds;
 
-                progress = (int)((float)elapsedSeconds / (float)durationSeconds * 255f);
+                progress = (int)((float)elapsedSeconds / durationSeconds * 255f);
 
                 TimeSpan elapsed = TimeSpan.FromSeconds(elapsedSeconds);
                 TimeSpan remaining = TimeSpan.FromSeconds(remainingSeconds);

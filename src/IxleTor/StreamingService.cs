@@ -358,7 +358,7 @@ namespace IxleTor {
                 return;
             }
 
-            bool toggledStatus = (bool)(status = !status);
+            bool toggledStatus = !status.Value;
 
             service.actions.SetItemFavouriteStatus(cpId, toggledStatus);
             string source = service.actions.GetItemSource(cpId);
