@@ -48,7 +48,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void A1BrowsesPagesOpensListsReturnsAndPlays()
+        public void BrowsesPagesOpensListsReturnsAndPlays()
         {
             BrowseRadio();
             int mark = system.Mark();
@@ -105,7 +105,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void A2SearchFindsMatchesOpensListsAndPlays()
+        public void SearchFindsMatchesOpensListsAndPlays()
         {
             BrowseRadio();
             Searched("jazz", "airable.SearchListLine1[4] = Jazz History");
@@ -151,7 +151,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void A3ActionsPlayFavouriteAndPinTheItem()
+        public void ActionsPlayFavouriteAndPinTheItem()
         {
             BrowseRadio();
             bool favourite = (bool?)system.Gateway.Media("airable-station-jazz")["isFavourite"] ?? false;

@@ -35,7 +35,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void C1LockedPanelsSelectTheirRoomByNameOrUdnAndAnUnknownLockIsShown()
+        public void LockedPanelsSelectTheirRoomByNameOrUdnAndAnUnknownLockIsShown()
         {
             system.WaitFor("locked.HeaderStatus", "Kitchen");
             system.WaitFor("udnlocked.HeaderStatus", "Office");
@@ -43,7 +43,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void C2RoomSelectShowsTheRoom()
+        public void RoomSelectShowsTheRoom()
         {
             Select(1, "Living Room", 1, "Playlist");
 
@@ -71,7 +71,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void C3SourceSelectSwitchesTheSourceAndExternalSourcesShowTheirArtwork()
+        public void SourceSelectSwitchesTheSourceAndExternalSourcesShowTheirArtwork()
         {
             Select(1, "Living Room", 3, "External");
             Assert.Equal("Analog1", (string)system.Gateway.Room("Living Room")["source"]);
@@ -83,7 +83,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void C4TransportPlaysPausesSkipsShufflesAndRepeats()
+        public void TransportPlaysPausesSkipsShufflesAndRepeats()
         {
             Select(1, "Living Room", 1, "Playlist");
 
@@ -116,7 +116,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void C5VolumeSetsRampsAndMutes()
+        public void VolumeSetsRampsAndMutes()
         {
             Select(6, "Office", 1, "Playlist");
 
@@ -138,7 +138,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void C6StandbyTogglesThePanelsStandbyState()
+        public void StandbyTogglesThePanelsStandbyState()
         {
             Select(6, "Office", 1, "Playlist");
 
@@ -151,7 +151,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void C7PinLoadsItsSourceAndAnEmptyPinIsRefused()
+        public void PinLoadsItsSourceAndAnEmptyPinIsRefused()
         {
             Select(6, "Office", 1, "Playlist");
             int requests = system.RequestMark();
@@ -167,7 +167,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void C8SeekMovesThePositionAndIsRefusedWhenNotSeekable()
+        public void SeekMovesThePositionAndIsRefusedWhenNotSeekable()
         {
             Select(1, "Living Room", 1, "Playlist");
             JObject room = system.Gateway.Room("Living Room");

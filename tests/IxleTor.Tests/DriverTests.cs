@@ -16,7 +16,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void D1StartAndConnectLoadsTheRoomList()
+        public void StartAndConnectLoadsTheRoomList()
         {
             Assert.Equal("1", system.Latest("driver.DriverStatus"));
             Assert.Equal("1", system.Latest("driver.GatewayConnectionStatus"));
@@ -34,7 +34,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void D2DriverGivenNoAddressDiscoversTheGatewayAndConnects()
+        public void DriverGivenNoAddressDiscoversTheGatewayAndConnects()
         {
             List<string> signals = system.Signals();
             int searching = signals.IndexOf("panel.HeaderStatus = Searching for Gateway API...");
@@ -90,7 +90,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void D6MacroReachesTheRoomsPlayerAndBadMacrosSendNothing()
+        public void MacroReachesTheRoomsPlayerAndBadMacrosSendNothing()
         {
             var received = new List<string>();
             system.Gateway.LpecReceived += line => { lock (received) { received.Add(line); } };
@@ -143,7 +143,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void D3DisableDestroysEverySessionAndEnableOrRefreshConnectsAgain()
+        public void DisableDestroysEverySessionAndEnableOrRefreshConnectsAgain()
         {
             var destroyed = new List<string>();
             system.Gateway.RequestReceived += request =>
@@ -181,7 +181,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void D5RoomStandbyToggleFlipsTheRoomInTheGateway()
+        public void RoomStandbyToggleFlipsTheRoomInTheGateway()
         {
             int mark = system.Mark();
             system.Call("driver RoomStandbyToggle 6");
@@ -194,7 +194,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void D4ErrorsShowTheirMessageCountDownAndRecover()
+        public void ErrorsShowTheirMessageCountDownAndRecover()
         {
             int mark = system.Mark();
             system.Gateway.Stop();

@@ -44,7 +44,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void P1PagesThroughTheRoomsPlaylist()
+        public void PagesThroughTheRoomsPlaylist()
         {
             ShowFirstPage(1, "Living Room");
             JArray queue = Queue("Living Room");
@@ -91,7 +91,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void P2ListSelectPlaysTheItemAndFavouriteToggleFlipsIt()
+        public void ListSelectPlaysTheItemAndFavouriteToggleFlipsIt()
         {
             ShowFirstPage(1, "Living Room");
             system.Call("playlist ListSelect 3");
@@ -114,7 +114,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void P3EditMovesAndDeletesTheChosenItem()
+        public void EditMovesAndDeletesTheChosenItem()
         {
             ShowFirstPage(1, "Living Room");
             string moved = (string)Queue("Living Room")[2]["id"];

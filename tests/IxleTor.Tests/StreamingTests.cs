@@ -92,7 +92,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void S1TidalTabsBrowsePageAndPlay()
+        public void TidalTabsBrowsePageAndPlay()
         {
             Tab("tidal", "WhatsNew", "What's New", "MyTidal", "BrowseListCollectionLine1[1] = Kind of Blue");
             Assert.Equal(new[] { "New Albums", "New Tracks", "New Playlists" }, Enumerable.Range(1, 3).Select(i => system.Latest($"tidal.BrowseContainerName[{i}]")));
@@ -132,7 +132,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void S2TidalSearchesEachKindAndPlays()
+        public void TidalSearchesEachKindAndPlays()
         {
             Search("tidal", "miles", "SearchListCollectionLine1[1] = Miles Davis");
             Press("tidal", "SearchAlbums", "SearchListCollectionLine1[1] = Kind of Blue");
@@ -145,7 +145,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void S3TidalArtistCollectionOpensAlbumsAndQueuesThem()
+        public void TidalArtistCollectionOpensAlbumsAndQueuesThem()
         {
             Search("tidal", "miles", "SearchListCollectionLine1[1] = Miles Davis");
             Press("tidal", "SearchListCollectionSelect 1", "CollectionItemLine1[2] = Albums");
@@ -176,7 +176,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void S4TidalActionsQueueFavouriteAndPin()
+        public void TidalActionsQueueFavouriteAndPin()
         {
             Tab("tidal", "MyTidal", "My TIDAL", "Genres", "BrowseListCollectionLine1[1] = Hard Bop Essentials");
             Press("tidal", "BrowseContainerSelect 3", "BrowseListItemLine1[2] = Moanin&#39;");
@@ -232,7 +232,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void S1QobuzTabsBrowsePageAndPlay()
+        public void QobuzTabsBrowsePageAndPlay()
         {
             Tab("qobuz", "Discover", "Discover", "Genres", "BrowseListCollectionLine1[5] = Blue Train");
             Assert.Equal("Page 1 of 2", system.Latest("qobuz.BrowsePageInfo"));
@@ -260,7 +260,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void S2QobuzSearchesEachKindPagesAndPlays()
+        public void QobuzSearchesEachKindPagesAndPlays()
         {
             Search("qobuz", "coltrane", "SearchListCollectionLine1[1] = John Coltrane");
             Press("qobuz", "SearchAlbums", "SearchListCollectionLine1[2] = Blue Train");
@@ -277,7 +277,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void S3QobuzArtistCollectionOpensAlbumsAndQueuesThem()
+        public void QobuzArtistCollectionOpensAlbumsAndQueuesThem()
         {
             Search("qobuz", "coltrane", "SearchListCollectionLine1[1] = John Coltrane");
             Press("qobuz", "SearchListCollectionSelect 1", "CollectionItemLine1[2] = Top Tracks");
@@ -296,7 +296,7 @@ namespace IxleTor.Tests
         }
 
         [Fact]
-        public void S4QobuzActionsQueueFavouriteAndPin()
+        public void QobuzActionsQueueFavouriteAndPin()
         {
             InOffice();
             Loaded("qobuz");
