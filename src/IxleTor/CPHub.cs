@@ -696,8 +696,8 @@ namespace IxleTor
                                                 PlaylistModules.GetValue<PlaylistModule>(cpId).List.MaxPage + 1);
                 SetPageInfo(cpId, pageInfo);
 
-                SetPrevPageAvailable(cpId, (currentPage == 0) ? false : true);
-                SetNextPageAvailable(cpId, (GetMaxPage(cpId) > currentPage) ? true : false);
+                SetPrevPageAvailable(cpId, currentPage != 0);
+                SetNextPageAvailable(cpId, GetMaxPage(cpId) > currentPage);
             }
             public static void ListClear(string cpId)
             {

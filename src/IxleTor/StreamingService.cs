@@ -624,7 +624,7 @@ namespace IxleTor {
 
                 var item = items[ i ];
 
-                string itemName = ( item["name"] == null ) == true ? "" : (string)item[ "name"];
+                string itemName = item["name"] == null ? "" : (string)item[ "name"];
 
                 if (itemName == "TIDAL Rising") {
                     itemName = "Top Tracks";
@@ -667,9 +667,9 @@ namespace IxleTor {
 
                     var item = items[ i ];
 
-                    string itemName = (item["name"] == null) == true ? "" : (string)item[ "name"];
-                    string album_artist = (item["album_artist"] == null) == true ? "" : (string)item[ "album_artist"];
-                    string art_uri = (item["art_uri"] == null) == true ? "" : (string)item[ "art_uri"];
+                    string itemName = item["name"] == null ? "" : (string)item[ "name"];
+                    string album_artist = item["album_artist"] == null ? "" : (string)item[ "album_artist"];
+                    string art_uri = item["art_uri"] == null ? "" : (string)item[ "art_uri"];
 
                     service.collection.SetListItem(cpId, (string)item[ "id" ],
                             (string)item[ "class" ],
@@ -781,8 +781,8 @@ namespace IxleTor {
 
             service.collection.UpdatePageInfo(cpId, currentPage);
 
-            service.collection.SetPrevPageAvailable( cpId, currentPage > 0 ? true : false );
-            service.collection.SetNextPageAvailable(cpId, currentPage < maxPage ? true : false);
+            service.collection.SetPrevPageAvailable( cpId, currentPage > 0 );
+            service.collection.SetNextPageAvailable(cpId, currentPage < maxPage);
 
             string containerId = service.collection.GetActiveId( cpId);
             int from = currentPage * service.MaxCollectionPageSize( cpId );
@@ -1162,8 +1162,8 @@ namespace IxleTor {
 
             service.search.UpdatePageInfo(cpId, currentPage);
 
-            service.search.SetPrevPageAvailable(cpId, currentPage > 0 ? true : false);
-            service.search.SetNextPageAvailable(cpId, currentPage < maxPage ? true : false);
+            service.search.SetPrevPageAvailable(cpId, currentPage > 0);
+            service.search.SetNextPageAvailable(cpId, currentPage < maxPage);
 
             service.search.ListClear(cpId);
 
@@ -1441,8 +1441,8 @@ namespace IxleTor {
 
             service.browse.UpdatePageInfo(cpId, currentPage);
 
-            service.browse.SetPrevPageAvailable( cpId, currentPage > 0 ? true : false );
-            service.browse.SetNextPageAvailable(cpId, currentPage < maxPage ? true : false);
+            service.browse.SetPrevPageAvailable( cpId, currentPage > 0 );
+            service.browse.SetNextPageAvailable(cpId, currentPage < maxPage);
 
             ContainerBrowse(cpId, service.browse.GetActiveContainerId( cpId), currentPage);
         }
