@@ -16,9 +16,7 @@ namespace IxleTor
 
         public void ActionsPlayNow(string cpId)
         {
-            string tag = Tools.MainTag;
-            string id = Tools.session.GetId(tag);
-            gwClient.RoomSelect(tag, id, CPHub.GetSelectedRoom(cpId), CPHub.AirableActions.GetItemId(cpId), "now");
+            gwClient.RoomSelect(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), CPHub.AirableActions.GetItemId(cpId), "now");
         }
 
         public void ActionsFavouriteToggle(string cpId)

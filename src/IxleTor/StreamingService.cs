@@ -503,11 +503,9 @@ namespace IxleTor {
         public void BrowseListItemSelect(string cpId, int itemIndex) {
             string itemId = service.browse.GetListItemId(cpId, itemIndex);
 
-            string sessionName = Tools.MainTag;
-            string sessionId = Tools.session.GetId(sessionName);
             string selectedRoom = CPHub.GetSelectedRoom(cpId);
 
-            gwClient.RoomSelect(sessionName, sessionId, selectedRoom, itemId, "now");
+            gwClient.RoomSelect(Tools.MainTag, Tools.MainId, selectedRoom, itemId, "now");
         }
 
         // Called from click handler
@@ -838,10 +836,7 @@ namespace IxleTor {
                 gwClient.MediaBrowse(sessionName, sessionId, containerId, 0, service.MaxCollectionPageSize( cpId ));
             } else {
                 //default to playing the item now
-                string sessionName = Tools.MainTag;
-                string sessionId = Tools.session.GetId(sessionName);
-
-                gwClient.RoomSelect(sessionName, sessionId, CPHub.GetSelectedRoom(cpId), service.collection.GetListItemId(cpId, collectionIndex), "now");
+                gwClient.RoomSelect(Tools.MainTag, Tools.MainId, CPHub.GetSelectedRoom(cpId), service.collection.GetListItemId(cpId, collectionIndex), "now");
             } 
         }
 
@@ -1231,11 +1226,9 @@ namespace IxleTor {
         public void SearchListItemSelect(string cpId, int itemIndex) {
             string itemId = service.search.GetListItemId(cpId, itemIndex);
 
-            string sessionName = Tools.MainTag;
-            string sessionId = Tools.session.GetId(sessionName);
             string selectedRoom = CPHub.GetSelectedRoom(cpId);
 
-            gwClient.RoomSelect(sessionName, sessionId, selectedRoom, itemId, "now");
+            gwClient.RoomSelect(Tools.MainTag, Tools.MainId, selectedRoom, itemId, "now");
         }
 
 
