@@ -135,6 +135,16 @@ namespace IxleTor.Tests
                     stream.Write(notice, 0, notice.Length);
                 }
                 system.Until(() => !client.Connected(), 5, "the player's close seen");
+
+                // Connected again after a disconnect, a failed connection is retried
+                client.Disconnect();
+                player.Stop();
+                client.Connect();
+                System.Threading.Thread.Sleep(1000); // the refused attempt has nothing to await
+                player.Start();
+                System.Threading.Tasks.Task<System.Net.Sockets.TcpClient> retried = player.AcceptTcpClientAsync();
+                Assert.True(retried.Wait(10000), "the connection retried");
+                retried.Result.Dispose();
             }
             finally
             {

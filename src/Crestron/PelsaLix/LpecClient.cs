@@ -59,6 +59,7 @@ namespace Crestron.PelsaLix
 
         public void Connect()
         {
+            this.disconnectInitiated = false;
             try
             {
                 this.client.ConnectToServerAsync(ClientSocketStatusChange);
@@ -92,10 +93,10 @@ namespace Crestron.PelsaLix
                     {
                         Thread.Sleep(TimeSpan.FromSeconds(5));
 
-                        this.Connect();
-
-                        // revert to normal send/recieve timeout after intial connection timeout
+                        // longer send/recieve timeout while reconnecting, reduced again once connected
                         this.client.SocketSendOrReceiveTimeOutInMs = 60000;
+
+                        this.Connect();
 
                     });
                     return;
