@@ -22,13 +22,15 @@ namespace IxleTor.Tests
         public void TopologyListsLeadRoomsListenersGroupsAndKustomZones()
         {
             var topology = new Topology();
-            topology.CheckForNewState(JObject.Parse(@"{""data"":{""rooms"":[
+            string message = @"{""data"":{""rooms"":[
                 {""name"":""Lounge"",""udn"":""u1"",""Listeners"":[""Den""]},
                 {""name"":""Den"",""udn"":""u2""},
                 {""name"":""Hall"",""udn"":""u3"",""Listeners"":[""Porch"",""Zone A""],""StaticZoneReceivers"":[""Zone A""]},
                 {""name"":""Porch"",""udn"":""u4""},
                 {""name"":""Zone A"",""udn"":""u5""},
-                {""name"":""Office"",""udn"":""u6""}]}}"));
+                {""name"":""Office"",""udn"":""u6""}]}}";
+            Assert.True(topology.CheckForNewState(JObject.Parse(message)));
+            Assert.False(topology.CheckForNewState(JObject.Parse(message)));
             topology.ParseTopology();
 
             var items = new System.Collections.Generic.List<string>();

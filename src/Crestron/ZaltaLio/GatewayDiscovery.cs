@@ -282,8 +282,8 @@ namespace Crestron.ZaltaLio
             {
                 DiscoveryResponse responseObject = JsonConvert.DeserializeObject<DiscoveryResponse>(discoveryResponse);
 
-                gatewayIP = responseObject.address;
                 gatewayPort = responseObject.port;
+                gatewayIP = responseObject.address;
 
                 log?.Print("Stored gateway endpoint: " + gatewayIP + ":" + gatewayPort);
                 return;

@@ -28,7 +28,7 @@ namespace Crestron.ZaltaLio
         public bool CheckForNewState(JObject input)
         {
             if (state == null) return true;
-            if (input.Equals(state)) return false;
+            if (JToken.DeepEquals(input, state)) return false;
             state = input;
             topology.Clear();
             foreach (var entry in state["data"]["rooms"].ToObject<List<TopologyRoom>>()) topology.Add(entry.name, entry);
