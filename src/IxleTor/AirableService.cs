@@ -68,7 +68,7 @@ namespace IxleTor
             {
                 case "md.airable":
                     BrowseContainersReceived(cpId, count, children);
-                    break;
+                    return;
                 case "md.container.airable":
                     if (CPHub.Airable.IsPolling(cpId))
                     {

@@ -569,7 +569,7 @@ namespace IxleTor
 
             public static bool IsModuleLinked(string cpId)
             {
-                return PlaylistModules.ContainsKey(cpId) && PlaylistModules.GetValue<PlaylistModule>(cpId).Registered;
+                return PlaylistModules.ContainsKey(cpId) && PlaylistModules.GetValue<PlaylistModule>(cpId).Linked;
             }
 
             public static int MaxPageSize(string cpId)
@@ -1009,7 +1009,7 @@ namespace IxleTor
 
             public static bool IsModuleLinked(string cpId)
             {
-                return AirableModules.ContainsKey(cpId) && AirableModules.GetValue<AirableModule>(cpId).Registered;
+                return AirableModules.ContainsKey(cpId) && AirableModules.GetValue<AirableModule>(cpId).Linked;
             }
 
             public static bool IsPolling(string cpId)
@@ -1875,7 +1875,7 @@ namespace IxleTor
 
             public bool IsModuleLinked(string cpId)
             {
-                return serviceModules.ContainsKey(cpId) && serviceModules.GetValue<StreamingServiceModule>(cpId).Registered;
+                return serviceModules.ContainsKey(cpId) && serviceModules.GetValue<StreamingServiceModule>(cpId).Linked;
             }
 
             public bool IsPolling(string cpId)

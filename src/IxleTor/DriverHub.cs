@@ -17,7 +17,7 @@ namespace IxleTor
             else
             {
                 CrestronConsole.PrintLine("[PeldevioDriver] ERROR: Driver module already registered in system");
-                DriverModule.Registered = false;
+                driver.Registered = false;
                 throw new DriverAlreadyRegisteredException ();
             }
         }

@@ -1398,6 +1398,7 @@ namespace IxleTor
                     {
                         Tools.log?.Print("Timed out waiting for previous topology to process. Possible error occured");
                         ErrorOccurred(DRIVER_ERROR_CODES.LOADING_TOPOLOGY_FAILED_ERROR);
+                        return;
                     }
                 }
                 catch (AbandonedMutexException)

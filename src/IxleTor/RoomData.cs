@@ -57,7 +57,11 @@ namespace IxleTor
                 Tools.log?.Print($"{service} subscription successful for room {name}");
                 Ready = CheckIfRoomIsReady();
             }
-            else Tools.log?.Print($"{service} subscription closed for room {name}");
+            else
+            {
+                Tools.log?.Print($"{service} subscription closed for room {name}");
+                ready = CheckIfRoomIsReady();
+            }
         }
 
         private const string productEP = "Product";
@@ -234,9 +238,9 @@ namespace IxleTor
                 if (NonListeningRoomReady())
                 {
                     Tools.log?.Print($"Room <{this.name}> is a listener and subscribed to non-listener updates. Unsubscribing...");
-                    NonListenerEndpointsSubscribe(false);
                 }
-                else Tools.log?.Print($"Room <{this.name}> a listener and not subscribed to updates.");
+                else Tools.log?.Print($"Room <{this.name}> a listener and not subscribed to all non-listener updates. Unsubscribing...");
+                NonListenerEndpointsSubscribe(false);
             }
             else
             {

@@ -550,7 +550,7 @@ namespace IxleTor {
 
             while (count > service.MaxCollectionPageSize( cpId )) {
                 count -= service.MaxCollectionPageSize( cpId );
-                offset = service.MaxCollectionPageSize( cpId );
+                offset += service.MaxCollectionPageSize( cpId );
             }
 
             //set the collection page size to zero so we know where the results came from

@@ -93,7 +93,7 @@ namespace IxleTor
             JToken elements = browseObj["data"]["children"];
             int index = (int)browseObj["data"]["index"];
             int count = (int)browseObj["data"]["count"];
-            if (elements[0]["class"].ToString() == "md.playlist.tidal")
+            if (count > 0 && elements[0]["class"].ToString() == "md.playlist.tidal")
             {
                 if (CPHub.Tidal.IsPolling(cpId))
                     CPHub.Tidal.browse.ListSetTotal(cpId, (int)browseObj["data"]["total"]);
@@ -136,7 +136,7 @@ namespace IxleTor
             {
                 JToken container = containers[i];
                 string name = Crestron.SimplSharp.Net.HttpUtility.HtmlEncode((string)container["name"]);
-                switch (name)
+                switch ((string)container["name"])
                 {
                     case "What's New":
                         name = "Top Albums";

@@ -50,7 +50,7 @@ namespace IxleTor
                 else if (Convert.ToInt32(match1[i].Value) < Convert.ToInt32(match2[i].Value))
                     return -1;
             }
-            return 0;
+            return match1.Count.CompareTo(match2.Count);
         }
     }
 

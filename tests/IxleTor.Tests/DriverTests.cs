@@ -31,6 +31,9 @@ namespace IxleTor.Tests
             }
             Assert.Equal("panel.HeaderStatus = Room Not Selected", system.Signals().First(s => s.StartsWith("panel.HeaderStatus = R")));
             Assert.True(system.Signals().Count(s => s == "gateway.LpecConnected") >= names.Length);
+
+            Assert.Throws<DriverAlreadyRegisteredException>(() => new PeldevioDriver().Register());
+            Assert.True(system.Host.Driver.Registered);
         }
 
         [Fact]

@@ -13,6 +13,7 @@ namespace IxleTor.Tests
         [InlineData("4.2.0", 1)]
         [InlineData("4.1.37", 0)]
         [InlineData("4.1.9", -1)]
+        [InlineData("4.1", -1)]
         public void CompareVersionOrdersDigitGroups(string gatewayVersion, int expected)
         {
             Assert.Equal(expected, Tools.CompareVersion(gatewayVersion, "4.1.37"));
@@ -46,6 +47,21 @@ namespace IxleTor.Tests
                 "3:Zone A listening", "2:Porch listening", "1:Office" }, items);
             Assert.Equal(1, topology.GetRoomListItemNumberOfListeners(0));
             Assert.True(topology.IsRoomKustomZone("Zone A"));
+        }
+
+        [Fact]
+        public void ARoomTurnedListenerClosesItsOtherSubscriptionsAndReadinessFollowsWhatIsOpen()
+        {
+            var room = new RoomData(new GatewayClient(null, null), "Den", false, false, () => { });
+            room.ProductSubscribed = true;
+            room.VolumeSubscribed = true;
+            room.TransportSubscribed = true;
+
+            room.SetRoomListeningState(true);
+            Assert.False(room.TransportSubscribed);
+            Assert.True(room.Ready);
+            room.VolumeSubscribe(false);
+            Assert.False(room.Ready);
         }
 
         [Fact]

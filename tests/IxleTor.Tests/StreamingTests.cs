@@ -129,6 +129,10 @@ namespace IxleTor.Tests
             Assert.Equal("1", system.Latest("tidal.BrowseContainerReturnAvailable"));
             Press("tidal", "BrowseContainerSelect 1", "BrowseListCollectionLine1[2] = Mingus Ah Um");
             Press("tidal", "BrowseContainerReturn", "BrowseContainerName[2] = Blues");
+
+            // A container named "What's New" is renamed; an empty album list shows as such and ends its load
+            Press("tidal", "BrowseContainerSelect 2", "BrowseContainerName[1] = Top Albums");
+            Press("tidal", "BrowseContainerSelect 1", "BrowseListCollectionsVisible = 1");
         }
 
         [Fact]
@@ -161,6 +165,11 @@ namespace IxleTor.Tests
             system.Until(() => QueueLength() == length + 5, 10, "the album queued");
             system.Call("tidal CollectionActiveClearAndPlay");
             system.Until(() => QueueLength() == 5 && Playing() == "So What", 10, "the album alone");
+
+            // A collection answer beyond two pages shows its last part
+            var tracks = new JArray(Enumerable.Range(1, 11).Select(i => new JObject { ["id"] = $"x{i}", ["class"] = "md.track.tidal", ["name"] = $"Track {i}" }));
+            DriverHub.DriverModule.tidalService.CollectionReceived(Example.Host.PanelName, 0, 11, tracks);
+            Assert.Equal("Track 11", system.Latest("tidal.CollectionItemLine1[1]"));
         }
 
         [Fact]
